@@ -1,0 +1,62 @@
+using Microsoft.AspNetCore.Http;
+
+namespace ZalneRia.Server.Tools;
+
+public static class Tools
+{
+    public static string GetUserIP(HttpContext Request)
+    {
+        try
+        {
+            string UserIP = string.Empty;
+            // The forwarded header is only used when a Via header is present; otherwise
+            // REMOTE_ADDR is used.
+            if (!string.IsNullOrWhiteSpace(Request.GetServerVariable("HTTP_VIA")))
+            {
+                UserIP = Convert.ToString(Request.GetServerVariable("HTTP_X_FORWARDED_FOR"));
+            }
+            if (string.IsNullOrWhiteSpace(UserIP))
+            {
+                UserIP = Convert.ToString(Request.GetServerVariable("REMOTE_ADDR"));
+            }
+            if (string.IsNullOrWhiteSpace(UserIP) && Request.Connection.RemoteIpAddress != null)
+            {
+                // MapToIPv4 turns IPv4-mapped IPv6 addresses into plain IPv4.
+                UserIP = Request.Connection.RemoteIpAddress.MapToIPv4().ToString();
+            }
+            if (string.IsNullOrWhiteSpace(UserIP))
+            {
+                // The spelling "unknow" is what callers receive, here and in the catch; keep it if
+                // anything compares against it.
+                UserIP = "unknow";
+            }
+            if ("::1" == UserIP)
+            {
+                UserIP = "localhost";
+            }
+            return UserIP;
+        }
+        catch (Exception)
+        {
+            return "unknow";
+        }
+    }
+
+    public static string GetPass()
+    {
+        // Built-in fallback, used when the account file is missing, empty or unreadable.
+        var Text = "<DEFAULT_PASSWORD_HASH>";
+        if (Directory.Exists("/etc/zalneria") && File.Exists("/etc/zalneria/account.db"))
+        {
+            try
+            {
+                var T = File.ReadAllText("/etc/zalneria/account.db");
+                // The file contents are used as they are, with no trimming, so a trailing newline
+                // stays part of the value.
+                if (!string.IsNullOrWhiteSpace(T)) { Text = T; }
+            }
+            catch (Exception) { }
+        }
+        return Text;
+    }
+}
