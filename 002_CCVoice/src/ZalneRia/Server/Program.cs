@@ -1,8 +1,8 @@
 using BootstrapBlazor.Components;
-using ZalneRia.Server.Components;
-using ZalneRia.Server.Engines;
-using ZalneRia.Server.Tools;
-using ZalneRiaComm;
+using CCVoice.Server.Components;
+using CCVoice.Server.Engines;
+using CCVoice.Server.Tools;
+using CCVoiceComm;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.ResponseCompression;
@@ -13,7 +13,7 @@ using Newtonsoft.Json.Serialization;
 using NewLife;
 using NewLife.Configuration;
 
-namespace ZalneRia.Server;
+namespace CCVoice.Server;
 
 public class Program
 {
@@ -47,6 +47,9 @@ public class Program
         Global.MinIOThreads = builder.Configuration.GetValue<int>("MinIOThreads");
         Global.MaxWorkerThreads = builder.Configuration.GetValue<int>("MaxWorkerThreads");
         Global.MaxIOThreads = builder.Configuration.GetValue<int>("MaxIOThreads");
+        Global.AuthHost = builder.Configuration.GetValue<string>("AuthHost") ?? Global.AuthHost;
+        Global.AuthIP = builder.Configuration.GetValue<string>("AuthIP") ?? Global.AuthIP;
+        Global.USBKey = builder.Configuration.GetValue<string>("USBKey");
 
         // Max is set before min because SetMinThreads fails when a minimum is above the current
         // maximum. Both return false on invalid values, for example zero or a missing config key,
@@ -70,7 +73,7 @@ public class Program
         builder.Services.AddAuthentication("Cookies")
             .AddCookie("Cookies", Options =>
             {
-                Options.Cookie.Name = "ZalneRia.Server.Cookie";
+                Options.Cookie.Name = "CCVoice.Server.Cookie";
                 Options.LoginPath = "/Login";
             });
 

@@ -1,6 +1,6 @@
 using LiteDB;
 
-namespace ZalneRia.Server.Tools;
+namespace CCVoice.Server.Tools;
 
 /// <summary>
 /// Each call opens and disposes its own LiteDatabase under one process-wide lock, so calls run one

@@ -1,8 +1,8 @@
 using BootstrapBlazor.Components;
-using ZalneRia.Server.Entitys;
-using ZalneRia.Server.SIP;
-using ZalneRiaComm;
-using ZalneRiaComm.Entitys;
+using CCVoice.Server.Entitys;
+using CCVoice.Server.SIP;
+using CCVoiceComm;
+using CCVoiceComm.Entitys;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Http;
 using NewLife;
@@ -11,14 +11,14 @@ using NewLife.Threading;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 
-namespace ZalneRia.Server.Tools;
+namespace CCVoice.Server.Tools;
 
 public static class Global
 {
     /// <summary>
     /// Absolute Linux path; also hard-coded in Tools.GetPass.
     /// </summary>
-    public static readonly string LoadConfPath = "/etc/zalneria";
+    public static readonly string LoadConfPath = "/etc/ccvoice";
 
     public static readonly string ConfigPath = Path.Combine(LoadConfPath, "Config.json");
 
@@ -27,13 +27,13 @@ public static class Global
     /// </summary>
     public static readonly string RecordPath = "Records";
     public const string AesKey = "<AES_KEY>";
-    public const string PasswordPrefix = "ZALNERIA-2024";
-    public const string ClaimName = "ZALNERIA";
+    public const string PasswordPrefix = "CCVOICE-2024";
+    public const string ClaimName = "CCVOICE";
     public const string ConfigName = "Config.json";
 
     public static double DateTimeZoneOffset { get; set; }
 
-    public static string ProgramName = "ZalneRia.Server";
+    public static string ProgramName = "CCVoice.Server";
     public static string AuthKey = null;
     public static bool IsAuthed = false;
     public static bool IsLoading = true;

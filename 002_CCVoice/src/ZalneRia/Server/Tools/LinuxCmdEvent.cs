@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace ZalneRia.Server.Tools;
+namespace CCVoice.Server.Tools;
 
 /// <summary>
 /// 该类只能执行Linux命令

@@ -1,0 +1,7 @@
+// Stand-in part: see Program.cs.
+public static class Accounts
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}
