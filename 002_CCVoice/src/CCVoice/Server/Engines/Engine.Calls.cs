@@ -20,7 +20,7 @@ namespace CCVoice.Server.Engines
         static string LastUserAgent;
 
         // TEMPORARY until Engine.Devices.cs (which declares it) is merged.
-        static partial void HookClient(CallDevice cd);
+        static partial void HookClient(CallDevice CD);
 
         static DateTimeOffset LocalNow => DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
 
@@ -28,24 +28,24 @@ namespace CCVoice.Server.Engines
         /// Joins a device's new SIPClient to its module: an incoming SIP call makes the module dial,
         /// a remote BYE/CANCEL hangs the module up, an interrupted media hangs the call up.
         /// </summary>
-        static partial void HookClient(CallDevice cd)
+        static partial void HookClient(CallDevice CD)
         {
-            cd.SC.OnIncomingCall += (sc, req) => _ = IncomingCall(cd, sc, req);
-            cd.SC.OnRemoteHangup += sc => HangupCall(cd.Device.IMEI, null);
-            cd.SC.StatusMessage += (sc, phone, message) =>
+            CD.SC.OnIncomingCall += (sc, req) => _ = IncomingCall(CD, sc, req);
+            CD.SC.OnRemoteHangup += sc => EndCall(CD, null, true);
+            CD.SC.StatusMessage += (sc, phone, message) =>
             {
                 // The answer time of both directions is the moment the SIP side is confirmed.
-                var cdr = cd.Cdr;
+                var cdr = CD.Cdr;
                 if (cdr != null && cdr.AnswerTime == null && sc.LastCallStatus == SipCallStatus.CONFIRMED)
                     cdr.AnswerTime = LocalNow;
             };
-            cd.SC.OnMediaInterrupted += (code, message) =>
+            CD.SC.OnMediaInterrupted += (code, message) =>
             {
                 // 1: no audio from the module's side, 3: the sound card is gone; -1 is the normal tick.
-                if ((code == 1 || code == 3) && Global.UIM.SC.MediaInterruptedHangupCall && cd.Cdr != null)
+                if ((code == 1 || code == 3) && Global.UIM.SC.MediaInterruptedHangupCall && CD.Cdr != null)
                 {
-                    Global.Logger.Info($"Device {cd.Device.IMEI} {message}，挂断通话");
-                    EndCall(cd, null, true);
+                    Global.Logger.Info($"Device {CD.Device.IMEI} {message}，挂断通话");
+                    EndCall(CD, null, true);
                 }
             };
         }
