@@ -50,7 +50,7 @@ namespace Alsa.Net.Internal
         public void AddSamples(byte[] data)
         {
             // 扬声器未打开时没有地方可播，丢弃
-            if (data != null && playLoop != null) playQueue.Add(data);
+            if (data != null && playLoop?.Thread.IsAlive == true) playQueue.Add(data);
         }
 
         public void ClosePlayback()
@@ -239,19 +239,16 @@ namespace Alsa.Net.Internal
         /// <summary>最近一秒的数据量（KB/s）</summary>
         sealed class RateMeter
         {
-            long bytes, start = Environment.TickCount64;
-            double rate;
+            readonly Queue<(long Tick, int Bytes)> moved = new Queue<(long Tick, int Bytes)>();
+            long sum;
 
-            public void Add(int n) { lock (this) { Roll(); bytes += n; } }
-            public double Value { get { lock (this) { Roll(); return rate; } } }
+            public void Add(int n) { lock (moved) { moved.Enqueue((Environment.TickCount64, n)); sum += n; Trim(); } }
+            public double Value { get { lock (moved) { Trim(); return sum / 1024.0; } } }
 
-            void Roll()
+            void Trim()
             {
-                var elapsed = Environment.TickCount64 - start;
-                if (elapsed < 1000) return;
-                rate = bytes * 1000.0 / 1024 / elapsed;
-                bytes = 0;
-                start += elapsed;
+                var from = Environment.TickCount64 - 1000;
+                while (moved.Count > 0 && moved.Peek().Tick <= from) sum -= moved.Dequeue().Bytes;
             }
         }
     }
