@@ -56,7 +56,7 @@ namespace CCVoice.Server.Components.Childs
                             UsedMemory = (MachineInfo.Current.Memory - MachineInfo.Current.AvailableMemory) / 1024.0 / 1024.0 / 1024.0;
                             TotalMemory = (MachineInfo.Current.Memory) / 1024.0 / 1024.0 / 1024.0;
                             MemoryRate = UsedMemory / TotalMemory;
-                            CpuRate = MachineInfo.Current.CpuRate;
+                            CpuRate = (float)MachineInfo.Current.CpuRate;
                             Temperature = MachineInfo.Current.Temperature;
                         }
 
