@@ -32,7 +32,7 @@ public sealed class HostTests : IDisposable
         foreach (var name in new[] { "reboot", "poweroff", "systemctl" })
         {
             var script = Path.Combine(dir, name);
-            File.WriteAllText(script, $"#!/bin/sh\necho \"{name} $*\" >> {commands}\n");
+            File.WriteAllText(script, $"#!/bin/sh\necho {name} \"$@\" >> {commands}\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
         Environment.SetEnvironmentVariable("PATH", dir + ":" + oldPath);

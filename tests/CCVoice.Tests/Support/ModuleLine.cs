@@ -24,6 +24,9 @@ public sealed class ModuleLine : IDisposable
     {
         PortName = portName;
         peer = $"/tmp/ccvoice-test-{Path.GetFileName(portName)}";
+        // Links left by an earlier, killed socat point at gone pseudo-terminals.
+        File.Delete(portName);
+        File.Delete(peer);
         socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={portName} pty,raw,echo=0,link={peer}") { RedirectStandardError = true });
         var until = DateTime.UtcNow.AddSeconds(10);
         while (!(File.Exists(portName) && File.Exists(peer)))
@@ -104,5 +107,7 @@ public sealed class ModuleLine : IDisposable
         try { socat.Kill(); socat.WaitForExit(2000); } catch (Exception) { }
         stream.Dispose();
         socat.Dispose();
+        File.Delete(PortName);
+        File.Delete(peer);
     }
 }
