@@ -12,6 +12,8 @@ using Newtonsoft.Json;
 
 namespace CCVoice.Tests.Host;
 
+using Engine = CCVoice.Server.Engines.Engine;
+
 /// <summary>
 /// Host operations with fake reboot, poweroff and systemctl first on PATH: each fake writes its
 /// command line to a file. A module on /dev/ttyUSB80 receives the restart commands.

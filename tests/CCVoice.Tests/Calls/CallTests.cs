@@ -1,0 +1,279 @@
+using System.IO.Ports;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Alsa.Net.Entitys;
+using CCVoice.Server.Entitys;
+using CCVoice.Server.Enums;
+using CCVoice.Server.SIP;
+using CCVoice.Server.Tools;
+using CCVoice.Tests.Alsa;
+using CCVoice.Tests.Support;
+using CCVoiceComm.Enums;
+using LiteDB;
+using Newtonsoft.Json;
+using SIPSorcery.Sys;
+
+namespace CCVoice.Tests.Calls;
+
+using Engine = CCVoice.Server.Engines.Engine;
+
+/// <summary>
+/// A module on /dev/ttyUSB81 joined to the SIP account 8001 of the server this test plays on
+/// 127.0.0.1:26101 (device SIP port 26100, RTP 26500-26599, the server's RTP 26200), with the
+/// stand-in sound card: calls both ways through Sp_DataReceived and the SIPClient's events.
+/// </summary>
+public sealed class CallTests : IDisposable
+{
+    const string IMEI = "860000000000081";
+    const string Account = "8001";
+    const int DevicePort = 26100;
+    readonly string db = Path.Combine(Path.GetTempPath(), $"ccvoice-calls-{Guid.NewGuid():N}.db");
+    readonly ModuleLine module = new("/dev/ttyUSB81");
+    readonly Pbx pbx = new(26101);
+    readonly UdpClient rtp = new(new IPEndPoint(IPAddress.Loopback, 26200));
+    readonly CallDevice cd;
+
+    public CallTests()
+    {
+        Global.USBKey = "calls-test-usb-key";
+        Global.UIM = new UIModels();
+        DbHelper.AppDBConnectString = db;
+        Global.MainCore.RtpPortRange = new PortRange(26500, 26599);
+        var capture = new byte[16000 * 30];
+        new Random(1).NextBytes(capture);
+        File.WriteAllBytes(AlsaStub.CaptureFile, capture);
+        cd = Join();
+    }
+
+    // TEMPORARY until CheckDevice and the periodic pass are in main: the port hooked and the
+    // SIP client made and hooked as they do it.
+    static readonly MethodInfo SpDataReceived = typeof(Engine).GetMethod("Sp_DataReceived", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly MethodInfo HookClient = typeof(Engine).GetMethod("HookClient", BindingFlags.NonPublic | BindingFlags.Static);
+
+    CallDevice Join()
+    {
+        var sp = new SerialPort(module.PortName, 115200) { Encoding = Encoding.UTF8, ReadTimeout = 3000, WriteTimeout = 3000 };
+        var readLock = new object();
+        sp.DataReceived += (s, e) =>
+        {
+            lock (readLock)
+                while (sp.IsOpen && sp.BytesToRead > 0)
+                    _ = (Task)SpDataReceived.Invoke(null, [sp, s, e]);
+        };
+        sp.Open();
+        var device = new CallDevice()
+        {
+            Port = sp.PortName,
+            SP = sp,
+            Device = new CCVoiceDevice()
+            {
+                IMEI = IMEI,
+                ICCID = "89860000000000000081",
+                SipAccount = Account,
+                ServerHost = $"127.0.0.1:{pbx.Port}",
+                IsRegster = false,
+                LocalPort = DevicePort,
+                IsInserted = true,
+                IsEnableAudio = true,
+                AlsaDevice = new AlsaDeviceInfo { CardName = "Stub", AlsaDeviceName = AlsaStub.Pcm, AlsaMixerName = AlsaStub.Mixer, UsbID = "calls-test" },
+            },
+        };
+        Engine.PortDIC[sp.PortName] = device;
+        Engine.CallDeviceDIC[IMEI] = device;
+        device.SC = Global.MainCore.UpdateAccount(device, true, 60);
+        HookClient.Invoke(null, [device]);
+        return device;
+    }
+
+    public void Dispose()
+    {
+        Global.MainCore.RemoveAccount(cd.SC);
+        if (Core.STDIC.TryRemove(DevicePort, out var manager)) manager.Shutdown();
+        Core.PortDeviceDIC.TryRemove(DevicePort, out _);
+        cd.SP.Dispose();
+        Engine.PortDIC.Clear();
+        Engine.CallDeviceDIC.Clear();
+        Engine.LastPortDIC.Clear();
+        Engine.SL.Clear();
+        Engine.MsgInQueen.Clear();
+        Global.UIM = new UIModels();
+        module.Dispose();
+        pbx.Dispose();
+        rtp.Dispose();
+        File.Delete(db);
+    }
+
+    /// <summary>The next Call frame the module receives, decrypted.</summary>
+    CallData NextCall(int timeoutMs = 10000)
+    {
+        var frame = module.Next(CommandType.Call, timeoutMs);
+        Assert.NotNull(frame);
+        return ModuleLine.Payload<CallData>(frame);
+    }
+
+    static T WaitFor<T>(Func<T> get, int timeoutMs = 10000) where T : class
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        T value;
+        while ((value = get()) == null && DateTime.UtcNow < until)
+            Thread.Sleep(50);
+        return value;
+    }
+
+    /// <summary>The call's MP3 appears once the media has closed.</summary>
+    static void AssertRecorded(CDR cdr)
+    {
+        var mp3 = Path.Combine(Global.RecordPath, cdr.StartTime.ToString("yyyyMMdd"), $"{cdr.StartTime:HHmmss}_{IMEI}_{cdr.Caller}_{cdr.Callee}.mp3");
+        Assert.NotNull(WaitFor(() => File.Exists(mp3) ? mp3 : null, 25000));
+        Assert.True(new FileInfo(mp3).Length > 0);
+        File.Delete(mp3);
+    }
+
+    static CDR StoredCdr() => WaitFor(() => DbHelper.IsExistData<CDR>(BsonExpression.Create("IMEI=@0", IMEI), out var c) ? c : null);
+
+    [Fact]
+    public void A_mobile_call_goes_to_SIP_from_the_real_caller_and_a_SIP_BYE_hangs_the_module_up()
+    {
+        var cdrFile = Path.Combine(Path.GetTempPath(), $"ccvoice-calls-{Guid.NewGuid():N}.cdr");
+        Global.UIM.SC.CallInCaller = 1;
+        Global.UIM.SC.IsSaveCdr = true;
+        Global.UIM.SC.CdrFilePath = cdrFile;
+        try
+        {
+            module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
+
+            var invite = pbx.Receive("INVITE ");
+            Assert.NotNull(invite);
+            Assert.StartsWith($"INVITE sip:{Account}@127.0.0.1:{pbx.Port} ", invite);
+            Assert.Equal("13912345678", Pbx.User(invite, "From"));
+            pbx.Send(pbx.Reply(invite, "200 OK", Pbx.Sdp(26200)), DevicePort);
+            Assert.NotNull(pbx.Receive("ACK "));
+
+            var answer = NextCall();
+            Assert.Equal((CallStatus.Answer, DirectionType.Outgoing), (answer.CS, answer.DT));
+
+            Thread.Sleep(1200);
+            pbx.Send(pbx.ByeFor(invite, DevicePort), DevicePort);
+            Assert.NotNull(pbx.Receive("SIP/2.0 200"));
+            Assert.Equal(CallStatus.Hangup, NextCall().CS);
+
+            var cdr = StoredCdr();
+            Assert.NotNull(cdr);
+            Assert.Equal((DirectionType.Outgoing, "13912345678", Account, Pbx.Header(invite, "Call-ID"), "已接通"), (cdr.CdrType, cdr.Caller, cdr.Callee, cdr.CallID, cdr.Status));
+            Assert.InRange(cdr.AnswerSec, 1, 5);
+            Assert.NotNull(cdr.AnswerTime);
+            var d = cd.Device;
+            Assert.Equal((1, 1, 100d, 1, 1), (d.CallCount, d.AnsCount, d.AnsRate, d.TodayMin, d.UsedMin));
+            Assert.NotNull(d.LastCallTime);
+            Assert.Contains(cdr.CallID, WaitFor(() => File.Exists(cdrFile) ? File.ReadAllText(cdrFile) : null));
+
+            AssertRecorded(cdr);
+        }
+        finally
+        {
+            File.Delete(cdrFile);
+        }
+    }
+
+    [Fact]
+    public void A_SIP_call_makes_the_module_dial_the_callee_and_a_PBX_gets_183()
+    {
+        Global.UIM.SC.RinningType = 2;
+        pbx.Send(pbx.Request("INVITE", Account, "13800138000", "in-1", 1, null, DevicePort, "FreeSWITCH-mod_sofia/1.10", Pbx.Sdp(26200)), DevicePort);
+        Assert.NotNull(pbx.Receive("SIP/2.0 100"));
+
+        var dial = NextCall();
+        Assert.Equal((CallStatus.Trying, DirectionType.Incoming, "13800138000"), (dial.CS, dial.DT, dial.Phone));
+
+        module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Rinning, DT = DirectionType.Incoming, Phone = "13800138000" });
+        var progress = pbx.Receive("SIP/2.0 18");
+        Assert.StartsWith("SIP/2.0 183", progress);
+
+        module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Answer, DT = DirectionType.Incoming, Phone = "13800138000" });
+        var ok = pbx.Receive("SIP/2.0 200");
+        Assert.NotNull(ok);
+        module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Hangup, DT = DirectionType.Incoming, Phone = "13800138000" });
+        Assert.NotNull(pbx.Receive("BYE "));
+
+        var cdr = StoredCdr();
+        Assert.Equal((DirectionType.Incoming, Account, "13800138000", "in-1", "已接通"), (cdr.CdrType, cdr.Caller, cdr.Callee, cdr.CallID, cdr.Status));
+        AssertRecorded(cdr);
+    }
+
+    [Fact]
+    public void A_module_error_rejects_the_SIP_call_with_the_configured_code()
+    {
+        Global.UIM.SC.RejectCode = 1;
+        pbx.Send(pbx.Request("INVITE", Account, "13800138000", "in-2", 1, null, DevicePort, null, Pbx.Sdp(26200)), DevicePort);
+        Assert.Equal(CallStatus.Trying, NextCall().CS);
+
+        module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Error, DT = DirectionType.Incoming, Phone = "13800138000" });
+        var reject = pbx.Receive("SIP/2.0 4");
+        Assert.StartsWith("SIP/2.0 486", reject);
+        Assert.Equal(CallStatus.Hangup, NextCall().CS);
+
+        var cdr = StoredCdr();
+        Assert.Equal(("未接通", 0), (cdr.Status, cdr.AnswerSec));
+    }
+
+    [Fact]
+    public void A_paused_gateway_rejects_a_SIP_call_with_the_not_ready_code()
+    {
+        Global.UIM.PauseAllCall = true;
+        Global.UIM.SC.DeviceNotOKRejectCode = 3;
+        pbx.Send(pbx.Request("INVITE", Account, "13800138000", "in-3", 1, null, DevicePort, null, Pbx.Sdp(26200)), DevicePort);
+
+        var reject = pbx.Receive("SIP/2.0 4");
+        Assert.StartsWith("SIP/2.0 404", reject);
+        Assert.Null(module.Next(CommandType.Call, 500));
+        Assert.Null(cd.Cdr);
+    }
+
+    [Fact]
+    public void A_device_out_of_minutes_places_no_SIP_call_and_the_module_gets_an_error()
+    {
+        cd.Device.MaxMin = 100;
+        cd.Device.UsedMin = 100;
+        cd.Device.UsedMinTime = DateTimeOffset.UtcNow;
+        module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
+
+        Assert.Equal(CallStatus.Error, NextCall().CS);
+        Assert.Null(pbx.Receive("INVITE ", 500));
+    }
+
+    [Fact]
+    public void A_SIP_refusal_of_a_mobile_call_gives_the_module_an_error_and_a_failed_record()
+    {
+        module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
+        var invite = pbx.Receive("INVITE ");
+        // CallInCaller 0: the device's own account calls.
+        Assert.Equal(Account, Pbx.User(invite, "From"));
+        pbx.Send(pbx.Reply(invite, "486 Busy Here"), DevicePort);
+
+        Assert.Equal(CallStatus.Error, NextCall().CS);
+        var cdr = StoredCdr();
+        Assert.Equal(("呼叫失败", 0, 1, 0), (cdr.Status, cdr.AnswerSec, cd.Device.CallCount, cd.Device.AnsCount));
+    }
+
+    [Fact]
+    public void A_received_SMS_is_posted_to_the_report_url()
+    {
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:26960/report/");
+        listener.Start();
+        Global.UIM.SC.IsReportMsg = true;
+        Global.UIM.SC.ReportMsgUrl = "http://127.0.0.1:26960/report/";
+        var received = listener.GetContextAsync();
+
+        module.Send(CommandType.Sms, IMEI, new SmsData { SC = SmsCmd.接收, Phone = "13800138000", Msg = "验证码 1234", Time = DateTimeOffset.UtcNow });
+
+        Assert.Same(received, Task.WhenAny(received, Task.Delay(10000)).Result);
+        var ctx = received.Result;
+        var sms = JsonConvert.DeserializeObject<SMS>(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+        ctx.Response.Close();
+        Assert.Equal("POST", ctx.Request.HttpMethod);
+        Assert.Equal(("13800138000", "验证码 1234", IMEI, "89860000000000000081"), (sms.Phone, sms.Msg, sms.IMEI, sms.ICCID));
+    }
+}
