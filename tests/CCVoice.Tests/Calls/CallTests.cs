@@ -103,6 +103,8 @@ public sealed class CallTests : IDisposable
         pbx.Dispose();
         rtp.Dispose();
         File.Delete(db);
+        // What the calls played to the stand-in card.
+        File.Delete(AlsaStub.PlaybackFile);
     }
 
     /// <summary>The next Call frame the module receives, decrypted.</summary>
@@ -255,6 +257,42 @@ public sealed class CallTests : IDisposable
         Assert.Equal(CallStatus.Error, NextCall().CS);
         var cdr = StoredCdr();
         Assert.Equal(("呼叫失败", 0, 1, 0), (cdr.Status, cdr.AnswerSec, cd.Device.CallCount, cd.Device.AnsCount));
+    }
+
+    [Fact]
+    public void A_sound_card_gone_mid_call_hangs_up_both_sides()
+    {
+        // The stand-in card fails its playback writes with -EIO, as a pulled USB card does.
+        File.Delete(AlsaStub.PlaybackFile);
+        File.CreateSymbolicLink(AlsaStub.PlaybackFile, "/dev/full");
+        try
+        {
+            module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
+            var invite = pbx.Receive("INVITE ");
+            pbx.Send(pbx.Reply(invite, "200 OK", Pbx.Sdp(26200)), DevicePort);
+            Assert.Equal(CallStatus.Answer, NextCall().CS);
+            // The far end's audio goes to the card.
+            var deviceRtp = int.Parse(System.Text.RegularExpressions.Regex.Match(invite, @"m=audio (\d+)").Groups[1].Value);
+            for (ushort seq = 0; seq < 50; seq++)
+            {
+                var packet = new byte[12 + 160];
+                packet[0] = 0x80;
+                packet[2] = (byte)(seq >> 8);
+                packet[3] = (byte)seq;
+                BitConverter.GetBytes(IPAddress.HostToNetworkOrder(seq * 160)).CopyTo(packet, 4);
+                packet[11] = 1;
+                rtp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, deviceRtp));
+                Thread.Sleep(20);
+            }
+
+            Assert.NotNull(pbx.Receive("BYE ", 10000));
+            Assert.Equal(CallStatus.Hangup, NextCall().CS);
+            AssertRecorded(StoredCdr());
+        }
+        finally
+        {
+            File.Delete(AlsaStub.PlaybackFile);
+        }
     }
 
     [Fact]
