@@ -93,7 +93,6 @@ namespace CCVoice.Server.SIP
                     uas.SendFinalResponse(SIPResponse.GetResponse(invite, SIPResponseStatusCodesEnum.BusyHere, null));
                     return;
                 }
-                uas.SendProvisionalResponse(SIPResponse.GetResponse(invite, SIPResponseStatusCodesEnum.Trying, null));
                 _uas = uas;
                 _uac = null;
                 _hangupRequested = false;
@@ -109,6 +108,7 @@ namespace CCVoice.Server.SIP
                 SetStatus(SipCallStatus.INCOMING);
             }
             uas.Cancelled += _ => RemoteEnded("CANCEL");
+            uas.SendProvisionalResponse(SIPResponse.GetResponse(invite, SIPResponseStatusCodesEnum.Trying, null));
             OnIncomingCall?.Invoke(this, invite);
         }
 
