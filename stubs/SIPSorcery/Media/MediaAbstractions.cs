@@ -3,7 +3,7 @@ using System.Net;
 
 namespace SIPSorceryMedia.Abstractions
 {
-    public enum AudioSamplingRatesEnum { Rate8KHz = 8000, Rate16KHz = 16000 }
+    public enum AudioSamplingRatesEnum { Rate8KHz = 8000 }
 
     public delegate void EncodedSampleDelegate(uint durationRtpUnits, byte[] sample);
     public delegate void RawAudioSampleDelegate(AudioSamplingRatesEnum samplingRate, uint durationMilliseconds, short[] sample);
@@ -26,8 +26,6 @@ namespace SIPSorceryMedia.Abstractions
             RtpClockRate = rtpClockRate;
             ChannelCount = channelCount;
         }
-
-        public override string ToString() => $"{FormatID} {FormatName}/{RtpClockRate}";
     }
 
     public interface IAudioEncoder

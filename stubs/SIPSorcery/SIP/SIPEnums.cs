@@ -7,26 +7,19 @@ namespace SIPSorcery.SIP
 
     public enum SIPResponseStatusCodesEnum
     {
-        None = 0,
         Trying = 100,
         Ringing = 180,
         SessionProgress = 183,
         Ok = 200,
-        BadRequest = 400,
         Unauthorised = 401,
-        Forbidden = 403,
         NotFound = 404,
         MethodNotAllowed = 405,
         ProxyAuthenticationRequired = 407,
-        RequestTimeout = 408,
         TemporarilyUnavailable = 480,
         CallLegTransactionDoesNotExist = 481,
         BusyHere = 486,
         RequestTerminated = 487,
         NotAcceptableHere = 488,
-        InternalServerError = 500,
-        ServiceUnavailable = 503,
-        BusyEverywhere = 600,
         Decline = 603,
     }
 
@@ -44,12 +37,10 @@ namespace SIPSorcery.SIP
 
         public static string Reason(int code) => code switch
         {
-            100 => "Trying", 180 => "Ringing", 183 => "Session Progress", 200 => "OK", 400 => "Bad Request",
-            401 => "Unauthorized", 403 => "Forbidden", 404 => "Not Found", 405 => "Method Not Allowed",
-            407 => "Proxy Authentication Required", 408 => "Request Timeout", 480 => "Temporarily Unavailable",
-            481 => "Call/Transaction Does Not Exist", 486 => "Busy Here", 487 => "Request Terminated",
-            488 => "Not Acceptable Here", 500 => "Server Internal Error", 503 => "Service Unavailable",
-            600 => "Busy Everywhere", 603 => "Decline", _ => "Unknown",
+            100 => "Trying", 180 => "Ringing", 183 => "Session Progress", 200 => "OK", 401 => "Unauthorized",
+            404 => "Not Found", 405 => "Method Not Allowed", 407 => "Proxy Authentication Required",
+            480 => "Temporarily Unavailable", 481 => "Call/Transaction Does Not Exist", 486 => "Busy Here",
+            487 => "Request Terminated", 488 => "Not Acceptable Here", 603 => "Decline", _ => "Unknown",
         };
     }
 }

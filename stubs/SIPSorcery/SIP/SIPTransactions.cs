@@ -153,7 +153,6 @@ namespace SIPSorcery.SIP
         private SIPResponse _last;
         private bool _acked;
 
-        public event Action<SIPRequest> AckReceived;
         /// <summary>the far end CANCELled; 200 and 487 are already sent</summary>
         public event Action<SIPRequest> Cancelled;
 
@@ -182,9 +181,7 @@ namespace SIPSorcery.SIP
             switch (req.Method)
             {
                 case SIPMethodsEnum.ACK:
-                    if (_acked || !FinalResponseSent) return;
-                    _acked = true;
-                    AckReceived?.Invoke(req);
+                    if (FinalResponseSent) _acked = true;
                     break;
                 case SIPMethodsEnum.CANCEL:
                     _ = Transport.SendResponseAsync(SIPResponse.GetResponse(req, SIPResponseStatusCodesEnum.Ok, null));

@@ -13,8 +13,6 @@ namespace SIPSorcery.Sys
 
         public void ResetPort(int startPort, int endPort)
         {
-            if (startPort < 1 || endPort > 65535 || endPort < startPort + 1)
-                throw new ArgumentException($"Bad RTP port range {startPort}-{endPort}");
             lock (_lock)
             {
                 StartPort = startPort;

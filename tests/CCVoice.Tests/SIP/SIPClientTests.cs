@@ -197,7 +197,7 @@ namespace CCVoice.Tests.SIP
             Assert.True(await hungUp.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             Assert.Equal(SipCallStatus.DISCONNECTED, sc.LastCallStatus);
             Assert.Null(sc.MediaEndPoint);
-            Assert.True(SpinWait.SpinUntil(() => AlsaAudioEndPoint.RecordStreamDIC.ContainsKey("call-1"), 10000));
+            Assert.True(SpinWait.SpinUntil(() => AlsaAudioEndPoint.RecordStreamDIC.TryRemove("call-1", out _), 10000));
         }
     
 
@@ -282,8 +282,8 @@ namespace CCVoice.Tests.SIP
             }
             await endPoint.CloseAudio();
 
-            Assert.True(SpinWait.SpinUntil(() => AlsaAudioEndPoint.RecordStreamDIC.ContainsKey("rec-1"), 10000));
-            var mp3 = AlsaAudioEndPoint.RecordStreamDIC["rec-1"];
+            byte[] mp3 = null;
+            Assert.True(SpinWait.SpinUntil(() => AlsaAudioEndPoint.RecordStreamDIC.TryRemove("rec-1", out mp3), 10000));
             Assert.True(mp3.Length > 200);
             Assert.True((mp3[0] == 0xFF && (mp3[1] & 0xE0) == 0xE0) || (mp3[0] == 'I' && mp3[1] == 'D' && mp3[2] == '3'));
         }
