@@ -78,6 +78,20 @@ namespace CCVoice.Tests.SIP
         }
 
         [Fact]
+        public void ATakenSipPortMovesTheDeviceToThePortTheTransportGot()
+        {
+            using var taken = new UdpClient(new IPEndPoint(IPAddress.Any, 25077));
+            Client(25077, 25078, register: false);
+            var cd = devices.Single();
+
+            Assert.NotEqual(25077, cd.Device.LocalPort);
+            Assert.Equal(cd.Device.LocalPort, Core.STDIC[25077].Port);
+            Assert.Contains(cd, Core.PortDeviceDIC[cd.Device.LocalPort]);
+            Core.STDIC.TryRemove(25077, out var manager);
+            manager.Shutdown();
+        }
+
+        [Fact]
         public void InviteFromAnotherAddressThanTheAccountsServerIs404()
         {
             // the account's server is 127.0.0.2; the INVITE comes from 127.0.0.1
