@@ -9,6 +9,7 @@ using CCVoice.Server.Enums;
 using CCVoice.Server.SIP;
 using CCVoice.Server.Tools;
 using CCVoice.Tests.Alsa;
+using CCVoice.Tests.SIP;
 using CCVoice.Tests.Support;
 using CCVoiceComm.Enums;
 using LiteDB;
@@ -20,7 +21,7 @@ namespace CCVoice.Tests.Calls;
 using Engine = CCVoice.Server.Engines.Engine;
 
 /// <summary>
-/// A module on /dev/ttyUSB81 joined to the SIP account 8001 of the server this test plays on
+/// A module on /dev/ttyUSB81 joined to the SIP account 8001 of the server this test plays (SipPeer) on
 /// 127.0.0.1:26101 (device SIP port 26100, RTP 26500-26599, the server's RTP 26200), with the
 /// stand-in sound card: calls both ways through Sp_DataReceived and the SIPClient's events.
 /// </summary>
@@ -31,7 +32,7 @@ public sealed class CallTests : IDisposable
     const int DevicePort = 26100;
     readonly string db = Path.Combine(Path.GetTempPath(), $"ccvoice-calls-{Guid.NewGuid():N}.db");
     readonly ModuleLine module = new("/dev/ttyUSB81");
-    readonly Pbx pbx = new(26101);
+    readonly SipPeer pbx = new(26101);
     readonly UdpClient rtp = new(new IPEndPoint(IPAddress.Loopback, 26200));
     readonly CallDevice cd;
 
@@ -128,9 +129,20 @@ public sealed class CallTests : IDisposable
     static void AssertRecorded(CDR cdr)
     {
         var mp3 = Path.Combine(Global.RecordPath, cdr.StartTime.ToString("yyyyMMdd"), $"{cdr.StartTime:HHmmss}_{IMEI}_{cdr.Caller}_{cdr.Callee}.mp3");
-        Assert.NotNull(WaitFor(() => File.Exists(mp3) ? mp3 : null, 25000));
-        Assert.True(new FileInfo(mp3).Length > 0);
+        Assert.NotNull(WaitFor(() => File.Exists(mp3) && new FileInfo(mp3).Length > 0 ? mp3 : null, 25000));
         File.Delete(mp3);
+    }
+
+    static string FromUser(string request) => System.Text.RegularExpressions.Regex.Match(SipPeer.Header(request, "From"), "sip:([^@]*)@").Groups[1].Value;
+
+    /// <summary>A 200 OK for the device's INVITE, with the server's SDP.</summary>
+    static string Answer(string invite) => SipPeer.Reply(invite, "200 OK", "Content-Type: application/sdp\r\n", SipPeer.Sdp(26200, "0"));
+
+    /// <summary>An INVITE from the server for the number, with a User-Agent when given.</summary>
+    string Invite(string callId, string userAgent = null)
+    {
+        var invite = pbx.Request("INVITE", Account, "13800138000", callId, 1, null, DevicePort, SipPeer.Sdp(26200, "0"));
+        return userAgent == null ? invite : invite.Replace("Max-Forwards: 70\r\n", $"Max-Forwards: 70\r\nUser-Agent: {userAgent}\r\n");
     }
 
     static CDR StoredCdr() => WaitFor(() => DbHelper.IsExistData<CDR>(BsonExpression.Create("IMEI=@0", IMEI), out var c) ? c : null);
@@ -147,23 +159,23 @@ public sealed class CallTests : IDisposable
             module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
 
             var invite = pbx.Receive("INVITE ");
-            Assert.NotNull(invite);
             Assert.StartsWith($"INVITE sip:{Account}@127.0.0.1:{pbx.Port} ", invite);
-            Assert.Equal("13912345678", Pbx.User(invite, "From"));
-            pbx.Send(pbx.Reply(invite, "200 OK", Pbx.Sdp(26200)), DevicePort);
-            Assert.NotNull(pbx.Receive("ACK "));
+            Assert.Equal("13912345678", FromUser(invite));
+            pbx.Send(Answer(invite), DevicePort);
+            pbx.Receive("ACK ");
 
             var answer = NextCall();
             Assert.Equal((CallStatus.Answer, DirectionType.Outgoing), (answer.CS, answer.DT));
 
             Thread.Sleep(1200);
-            pbx.Send(pbx.ByeFor(invite, DevicePort), DevicePort);
-            Assert.NotNull(pbx.Receive("SIP/2.0 200"));
+            var deviceTag = SipPeer.Param(SipPeer.Header(invite, "From"), "tag");
+            pbx.Send(pbx.Request("BYE", "pbx", Account, SipPeer.Header(invite, "Call-ID"), 1, deviceTag, DevicePort), DevicePort);
+            pbx.Receive("SIP/2.0 200", "BYE");
             Assert.Equal(CallStatus.Hangup, NextCall().CS);
 
             var cdr = StoredCdr();
             Assert.NotNull(cdr);
-            Assert.Equal((DirectionType.Outgoing, "13912345678", Account, Pbx.Header(invite, "Call-ID"), "已接通"), (cdr.CdrType, cdr.Caller, cdr.Callee, cdr.CallID, cdr.Status));
+            Assert.Equal((DirectionType.Outgoing, "13912345678", Account, SipPeer.Header(invite, "Call-ID"), "已接通"), (cdr.CdrType, cdr.Caller, cdr.Callee, cdr.CallID, cdr.Status));
             Assert.InRange(cdr.AnswerSec, 1, 5);
             Assert.NotNull(cdr.AnswerTime);
             var d = cd.Device;
@@ -183,8 +195,8 @@ public sealed class CallTests : IDisposable
     public void A_SIP_call_makes_the_module_dial_the_callee_and_a_PBX_gets_183()
     {
         Global.UIM.SC.RinningType = 2;
-        pbx.Send(pbx.Request("INVITE", Account, "13800138000", "in-1", 1, null, DevicePort, "FreeSWITCH-mod_sofia/1.10", Pbx.Sdp(26200)), DevicePort);
-        Assert.NotNull(pbx.Receive("SIP/2.0 100"));
+        pbx.Send(Invite("in-1", "FreeSWITCH-mod_sofia/1.10"), DevicePort);
+        pbx.Receive("SIP/2.0 100");
 
         var dial = NextCall();
         Assert.Equal((CallStatus.Trying, DirectionType.Incoming, "13800138000"), (dial.CS, dial.DT, dial.Phone));
@@ -194,10 +206,10 @@ public sealed class CallTests : IDisposable
         Assert.StartsWith("SIP/2.0 183", progress);
 
         module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Answer, DT = DirectionType.Incoming, Phone = "13800138000" });
-        var ok = pbx.Receive("SIP/2.0 200");
-        Assert.NotNull(ok);
+        pbx.Receive("SIP/2.0 200");
+        Thread.Sleep(500);
         module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Hangup, DT = DirectionType.Incoming, Phone = "13800138000" });
-        Assert.NotNull(pbx.Receive("BYE "));
+        pbx.Receive("BYE ");
 
         var cdr = StoredCdr();
         Assert.Equal((DirectionType.Incoming, Account, "13800138000", "in-1", "已接通"), (cdr.CdrType, cdr.Caller, cdr.Callee, cdr.CallID, cdr.Status));
@@ -208,7 +220,7 @@ public sealed class CallTests : IDisposable
     public void A_module_error_rejects_the_SIP_call_with_the_configured_code()
     {
         Global.UIM.SC.RejectCode = 1;
-        pbx.Send(pbx.Request("INVITE", Account, "13800138000", "in-2", 1, null, DevicePort, null, Pbx.Sdp(26200)), DevicePort);
+        pbx.Send(Invite("in-2"), DevicePort);
         Assert.Equal(CallStatus.Trying, NextCall().CS);
 
         module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Error, DT = DirectionType.Incoming, Phone = "13800138000" });
@@ -225,7 +237,7 @@ public sealed class CallTests : IDisposable
     {
         Global.UIM.PauseAllCall = true;
         Global.UIM.SC.DeviceNotOKRejectCode = 3;
-        pbx.Send(pbx.Request("INVITE", Account, "13800138000", "in-3", 1, null, DevicePort, null, Pbx.Sdp(26200)), DevicePort);
+        pbx.Send(Invite("in-3"), DevicePort);
 
         var reject = pbx.Receive("SIP/2.0 4");
         Assert.StartsWith("SIP/2.0 404", reject);
@@ -242,7 +254,7 @@ public sealed class CallTests : IDisposable
         module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
 
         Assert.Equal(CallStatus.Error, NextCall().CS);
-        Assert.Null(pbx.Receive("INVITE ", 500));
+        Assert.Throws<Xunit.Sdk.XunitException>(() => pbx.Receive("INVITE "));
     }
 
     [Fact]
@@ -251,8 +263,8 @@ public sealed class CallTests : IDisposable
         module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
         var invite = pbx.Receive("INVITE ");
         // CallInCaller 0: the device's own account calls.
-        Assert.Equal(Account, Pbx.User(invite, "From"));
-        pbx.Send(pbx.Reply(invite, "486 Busy Here"), DevicePort);
+        Assert.Equal(Account, FromUser(invite));
+        pbx.Send(SipPeer.Reply(invite, "486 Busy Here"), DevicePort);
 
         Assert.Equal(CallStatus.Error, NextCall().CS);
         var cdr = StoredCdr();
@@ -269,7 +281,7 @@ public sealed class CallTests : IDisposable
         {
             module.Send(CommandType.Call, IMEI, new CallData { CS = CallStatus.Trying, DT = DirectionType.Outgoing, Phone = "13912345678" });
             var invite = pbx.Receive("INVITE ");
-            pbx.Send(pbx.Reply(invite, "200 OK", Pbx.Sdp(26200)), DevicePort);
+            pbx.Send(Answer(invite), DevicePort);
             Assert.Equal(CallStatus.Answer, NextCall().CS);
             // The far end's audio goes to the card.
             var deviceRtp = int.Parse(System.Text.RegularExpressions.Regex.Match(invite, @"m=audio (\d+)").Groups[1].Value);
@@ -285,7 +297,7 @@ public sealed class CallTests : IDisposable
                 Thread.Sleep(20);
             }
 
-            Assert.NotNull(pbx.Receive("BYE ", 10000));
+            pbx.Receive("BYE ");
             Assert.Equal(CallStatus.Hangup, NextCall().CS);
             AssertRecorded(StoredCdr());
         }
