@@ -47,6 +47,7 @@ public sealed class HostTests : IDisposable
         }
         Global.USBKey = "host-test-usb-key";
         Global.UIM = new UIModels();
+        Global.IsLoading = false;
         sp.Open();
         var cd = new CallDevice() { Port = sp.PortName, SP = sp, Device = new CCVoiceDevice() { IMEI = IMEI, Port = sp.PortName } };
         Engine.PortDIC[sp.PortName] = cd;
@@ -64,6 +65,7 @@ public sealed class HostTests : IDisposable
         Global.AuthHost = oldAuthHost;
         Global.IsNewVersion = false;
         Global.NewVersionInfo = null;
+        Global.IsLoading = true;
         Environment.SetEnvironmentVariable("PATH", oldPath);
         sp.Dispose();
         module.Dispose();
@@ -191,6 +193,28 @@ public sealed class HostTests : IDisposable
         {
             Global.OnHasNewVersion -= handler;
             if (Directory.Exists(unpacked)) Directory.Delete(unpacked, true);
+        }
+    }
+
+    [Fact]
+    public async Task Without_IsAutoUpdate_a_newer_version_is_only_announced()
+    {
+        Global.UIM.SC.IsAutoUpdate = false;
+        using var server = UpdateServer("99.0.0");
+        var announced = new TaskCompletionSource<AppUpgradeInfo>();
+        Action<AppUpgradeInfo> handler = info => announced.TrySetResult(info);
+        Global.OnHasNewVersion += handler;
+        try
+        {
+            Engine.CheckUpdate();
+            Assert.Same(announced.Task, await Task.WhenAny(announced.Task, Task.Delay(10000)));
+            await Task.Delay(1500);
+            Assert.False(File.Exists(commands));
+            Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, "ccvoice-upgrade-test")));
+        }
+        finally
+        {
+            Global.OnHasNewVersion -= handler;
         }
     }
 

@@ -110,6 +110,7 @@ public class Program
         // The engine starts before app.Run, so it runs while the web host is still starting.
         Engine.Init();
         Engine.Start();
+        Global.IsLoading = false;
 
         app.Run();
     }

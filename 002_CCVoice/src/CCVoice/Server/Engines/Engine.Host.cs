@@ -80,7 +80,8 @@ namespace CCVoice.Server.Engines
         /// <summary>
         /// Asks the update server for the newest version now and then every hour, in the
         /// background. A version above the running one is announced (IsNewVersion,
-        /// OnHasNewVersion) and, with IsAutoUpdate, installed once no call is up.
+        /// OnHasNewVersion) and, with IsAutoUpdate, installed once the program has loaded and no
+        /// call is up.
         /// </summary>
         public static void CheckUpdate()
         {
@@ -97,6 +98,9 @@ namespace CCVoice.Server.Engines
                             Global.Logger.Info($"CheckUpdate 发现新版本 {info.NewVersionStr}");
                             Global.IsNewVersion = true;
                             Global.EventOnHasNewVersion(info);
+                            // The settings (IsAutoUpdate) are loaded by Init, after this first check has begun.
+                            while (Global.IsLoading)
+                                await Task.Delay(1000);
                             if (Global.UIM.SC.IsAutoUpdate)
                             {
                                 while (CallDeviceDIC.Values.Any(J => J.Cdr != null))
