@@ -105,9 +105,10 @@ public sealed class ModuleLine : IDisposable
     public void Dispose()
     {
         try { socat.Kill(); socat.WaitForExit(2000); } catch (Exception) { }
-        stream.Dispose();
-        socat.Dispose();
+        // Killed, socat leaves its links behind, and a later pseudo-terminal may take the same number.
         File.Delete(PortName);
         File.Delete(peer);
+        stream.Dispose();
+        socat.Dispose();
     }
 }
