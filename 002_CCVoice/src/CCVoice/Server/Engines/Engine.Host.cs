@@ -16,7 +16,7 @@ namespace CCVoice.Server.Engines
     {
         /// <summary>
         /// (Re)creates the four scheduled reboot / power-off timers from the settings. A switched-on
-        /// entry with a bad cron text throws, and its running timer stays as it was.
+        /// entry with bad cron text throws, and its running timer stays as it was.
         /// </summary>
         public static void InitCronTask()
         {
@@ -30,10 +30,9 @@ namespace CCVoice.Server.Engines
         static TimerX CronTask(TimerX Old, bool IsOn, string Cron, Func<Task> HostCommand)
         {
             TimerX New = null;
-            if (IsOn)
+            // An entry without cron text is no entry.
+            if (IsOn && !string.IsNullOrWhiteSpace(Cron))
             {
-                if (string.IsNullOrWhiteSpace(Cron))
-                    throw new ArgumentException("定时任务的Cron表达式为空");
                 // As the header buttons do: the modules restart first, then the host.
                 New = new TimerX(async o =>
                 {
