@@ -102,6 +102,9 @@ public sealed class ModuleLine : IDisposable
     public void Dispose()
     {
         try { socat.Kill(); socat.WaitForExit(2000); } catch (Exception) { }
+        // Killed, socat leaves its links behind, and a later pseudo-terminal may take the same number.
+        File.Delete(PortName);
+        File.Delete(peer);
         stream.Dispose();
         socat.Dispose();
     }

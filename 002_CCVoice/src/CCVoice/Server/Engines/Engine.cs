@@ -217,7 +217,7 @@ namespace CCVoice.Server.Engines
                                     {
                                         //入库设备信息
                                         if (!DbHelper.IsExistData<CCVoiceDevice>(
-                                            BsonExpression.Create("IMEI=@0", DeviceInfo.IMEI), out var _))
+                                            BsonExpression.Create("_id=@0", DeviceInfo.IMEI), out var _))
                                             DbHelper.SaveData(PortDIC[PortName].Device);
                                     }
                                     catch (Exception ex)
@@ -621,7 +621,10 @@ namespace CCVoice.Server.Engines
                                                             // the ALSA binding is cleared so it gets identified
                                                             // again.
                                                             if (DCI.LastComPort == PortName && DCI.LastAudioDevice == PortDIC[PortName].Device?.AlsaDevice?.UsbID && DCI.LastMicDevice == PortDIC[PortName].Device?.AlsaDevice?.UsbID)
+                                                            {
                                                                 await SendData(sp, DD.IMEI, CommandType.DeviceControl, new ControlData() { DT = DeviceType.Audio, CT = ControlType.Open });
+                                                                PortDIC[PortName].Device!.IsEnableAudio = true;
+                                                            }
                                                             else
                                                             {
                                                                 PortDIC[PortName].Device!.AlsaDevice = null;
