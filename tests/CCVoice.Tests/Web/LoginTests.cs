@@ -5,6 +5,7 @@ using CCVoice.Server.Components;
 using CCVoice.Server.Components.Pages;
 using CCVoice.Server.Tools;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -77,11 +78,12 @@ public class LoginTests : IAsyncLifetime
         var Page = ctx.RenderInRoot<Login>();
 
         Page.Find("form").Submit();
+        Assert.Contains("is-invalid", Page.Find("input[type=password]").ClassName);
         Assert.Empty(Global.LoginBuffDic);
 
         Page.Find("input[type=password]").Change("wrong");
         Page.Find("form").Submit();
-        Assert.Contains("密码错误", Page.Markup);
+        Assert.Contains("is-invalid", Page.Find("input[type=password]").ClassName);
         Assert.Empty(Global.LoginBuffDic);
         Assert.Equal("http://localhost/", Nav.Uri);
 

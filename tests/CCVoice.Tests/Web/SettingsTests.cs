@@ -39,10 +39,9 @@ public class SettingsTests : IDisposable
             b.CloseComponent();
         });
 
-        var Inputs = Dialog.FindAll("input[type=password]");
-        Inputs[0].Change("old-pass");
-        Inputs[1].Change("new-pass");
-        Inputs[2].Change("new-pass");
+        Dialog.FindAll("input[type=password]")[0].Change("old-pass");
+        Dialog.FindAll("input[type=password]")[1].Change("new-pass");
+        Dialog.FindAll("input[type=password]")[2].Change("new-pass");
         Dialog.Find("form").Submit();
 
         Dialog.WaitForAssertion(() => Assert.True(Closed));
@@ -54,12 +53,15 @@ public class SettingsTests : IDisposable
     {
         var Old = File.Exists(Global.ConfigPath) ? File.ReadAllText(Global.ConfigPath) : null;
         var OldSC = Global.UIM.SC;
+        var OldRange = Global.MainCore.RtpPortRange;
         try
         {
             Directory.CreateDirectory(Global.LoadConfPath);
             File.Delete(Global.ConfigPath);
             // No cron entry: saving starts no reboot timer in the test process.
             Global.UIM.SC = new() { RinningType = 2, AutoRebootCron1 = null };
+            // The RTP range Engine.Init gives the SIP core.
+            Global.MainCore.RtpPortRange = new(Global.UIM.SC.RtpStartPort, Global.UIM.SC.RtpEndPort);
             var Page = ctx.RenderInRoot<SystemOption>();
 
             Page.FindAll("button").First(B => B.TextContent.Contains("保存")).Click();
@@ -70,6 +72,7 @@ public class SettingsTests : IDisposable
         finally
         {
             Global.UIM.SC = OldSC;
+            Global.MainCore.RtpPortRange = OldRange;
             if (Old == null) File.Delete(Global.ConfigPath); else File.WriteAllText(Global.ConfigPath, Old);
         }
     }

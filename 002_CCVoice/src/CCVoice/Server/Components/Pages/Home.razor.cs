@@ -4,11 +4,13 @@ using CCVoice.Server.Engines;
 using CCVoice.Server.Entitys;
 using CCVoice.Server.Tools;
 using MiniExcelLibs;
+using MiniExcelLibs.Attributes;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using NewLife.Threading;
+using System.Reflection;
 
 namespace CCVoice.Server.Components.Pages;
 
@@ -81,6 +83,15 @@ public class Home : ComponentBase, IDisposable
         await DownloadService.DownloadFromStreamAsync($"Devices_{DateTime.Now:yyyyMMddHHmmss}.xlsx", ms);
     }
 
+    static readonly string[] SettingColumns = [nameof(CCVoiceDevice.LocalPort), nameof(CCVoiceDevice.ServerHost), nameof(CCVoiceDevice.SipAccount),
+        nameof(CCVoiceDevice.SipPass), nameof(CCVoiceDevice.IsRegster), nameof(CCVoiceDevice.RegInterval), nameof(CCVoiceDevice.CallInRewrite), nameof(CCVoiceDevice.MaxMin)];
+
+    /// <summary>
+    /// The sheet's header for a property: its ExcelColumnName, else the property name, as MiniExcel writes it.
+    /// </summary>
+    static string ColumnName(string Property) =>
+        typeof(CCVoiceDevice).GetProperty(Property).GetCustomAttribute<ExcelColumnNameAttribute>()?.ExcelColumnName ?? Property;
+
     async Task Import(InputFileChangeEventArgs e)
     {
         try
@@ -89,21 +100,20 @@ public class Home : ComponentBase, IDisposable
             await e.File.OpenReadStream(10 * 1024 * 1024).CopyToAsync(ms);
             ms.Position = 0;
             int n = 0;
-            foreach (var Row in ms.Query<CCVoiceDevice>())
+            // Read by header rather than with Query<CCVoiceDevice>: MiniExcel cannot read the formatted
+            // UpdateTime column of our own export back into a DateTimeOffset.
+            foreach (IDictionary<string, object> Row in ms.Query(useHeaderRow: true))
             {
-                if (Row.IMEI == null || !Engine.CallDeviceDIC.TryGetValue(Row.IMEI, out var CD))
+                if (!Row.TryGetValue(ColumnName(nameof(CCVoiceDevice.IMEI)), out var IMEI) || IMEI == null || !Engine.CallDeviceDIC.TryGetValue(IMEI.ToString(), out var CD))
                     continue;
                 // Only the settings columns are taken; the counters stay as the device has them.
-                var D = CD.Device;
-                D.LocalPort = Row.LocalPort;
-                D.ServerHost = Row.ServerHost;
-                D.SipAccount = Row.SipAccount;
-                D.SipPass = Row.SipPass;
-                D.IsRegster = Row.IsRegster;
-                D.RegInterval = Row.RegInterval;
-                D.CallInRewrite = Row.CallInRewrite;
-                D.MaxMin = Row.MaxMin;
-                DbHelper.SaveData(D);
+                foreach (var Name in SettingColumns)
+                {
+                    var P = typeof(CCVoiceDevice).GetProperty(Name);
+                    if (Row.TryGetValue(ColumnName(Name), out var V))
+                        P.SetValue(CD.Device, V == null ? null : Convert.ChangeType(V, P.PropertyType));
+                }
+                DbHelper.SaveData(CD.Device);
                 CD.NeedUpdateAccount = true;
                 n++;
             }
