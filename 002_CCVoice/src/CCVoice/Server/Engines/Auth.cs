@@ -32,7 +32,7 @@ public static class Auth
             SystemOption.Guid = MInfo.Guid;
             // Disk IDs are sorted and empty entries dropped, so the same set of disks always gives
             // the same string whatever order they are listed in.
-            SystemOption.DiskID = string.Join(",", MInfo.DiskID.Split(',', StringSplitOptions.RemoveEmptyEntries).OrderBy(J => J));
+            SystemOption.DiskID = string.Join(",", (MInfo.DiskID ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).OrderBy(J => J));
             SystemOption.Time = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset).ToString("yyyy-MM-dd HH:mm:ss");
             Global.RSO = SystemOption;
             // The key hashes the program name and the hardware fields, so a change in any CPU,
