@@ -22,7 +22,7 @@ public class Program
         AppDomain CurDomain = AppDomain.CurrentDomain;
         CurDomain.UnhandledException += (s, e) =>
         {
-            Console.WriteLine($"UnhandledException:{e.ExceptionObject}");
+            System.Console.WriteLine($"UnhandledException:{e.ExceptionObject}");
         };
 
         NewLife.Log.XTrace.UseConsole();
