@@ -12,6 +12,9 @@ using MiniExcelLibs;
 
 namespace CCVoice.Tests.Web;
 
+// CCVoice.Tests.Engine (the engine tests) would otherwise take the name.
+using Engine = CCVoice.Server.Engines.Engine;
+
 /// <summary>
 /// The device list and the inbox behind the licence check.
 /// </summary>
