@@ -19,7 +19,7 @@ namespace CCVoice.Server.Engines
     /// </summary>
     public static partial class Engine
     {
-        /// <summary>device files under /dev that may be module lines</summary>
+        /// <summary>device files under /dev that may be module lines (tests narrow it to their own)</summary>
         public static string[] PortPatterns = ["ttyUSB*", "ttyACM*"];
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace CCVoice.Server.Engines
         /// </summary>
         static partial void HookClient(CallDevice CD);
 
-        static DateTimeOffset Now => DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
+        static DateTimeOffset LocalNow => DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
 
         public static void Init()
         {
@@ -119,14 +119,14 @@ namespace CCVoice.Server.Engines
                 var LT = LineDIC.GetOrAdd(CD.Port, _ => new LineTimes());
                 try
                 {
-                    if (Global.UIM.SC.IsUseApi && LT.Api.AddMinutes(10) < Now)
+                    if (Global.UIM.SC.IsUseApi && LT.Api.AddMinutes(10) < LocalNow)
                     {
-                        LT.Api = Now;
+                        LT.Api = LocalNow;
                         GetSipInfo(CD);
                     }
-                    if (LT.Status.AddSeconds(60) < Now)
+                    if (LT.Status.AddSeconds(60) < LocalNow)
                     {
-                        LT.Status = Now;
+                        LT.Status = LocalNow;
                         SendData(CD.SP, CD.Device.IMEI, CommandType.DeviceStatus);
                     }
                     // Core clears SC when it restarts a port's transport, so a missing client is
@@ -232,7 +232,7 @@ namespace CCVoice.Server.Engines
                             Global.Logger.Info("Device Port Removed " + Name);
                             DropPort(Name);
                         }
-                        else if (CheckingDeviceDIC.TryGetValue(Name, out var Asked) && Asked.AddSeconds(CheckSeconds) < Now)
+                        else if (CheckingDeviceDIC.TryGetValue(Name, out var Asked) && Asked.AddSeconds(CheckSeconds) < LocalNow)
                         {
                             Global.Logger.Info("Device Check TimeOut " + Name);
                             DropPort(Name);
@@ -279,7 +279,7 @@ namespace CCVoice.Server.Engines
             {
                 sp.Open();
                 OpenPortDIC[Name] = sp;
-                CheckingDeviceDIC[Name] = Now;
+                CheckingDeviceDIC[Name] = LocalNow;
                 Global.Logger.Info("Device Check Port " + Name);
                 SendPoweron(sp);
             }
@@ -327,9 +327,9 @@ namespace CCVoice.Server.Engines
             {
                 var LT = LineDIC.GetOrAdd(CD.Port, _ => new LineTimes());
                 // Asked since the last identification and not yet answered: wait a while.
-                if (!IsRecheck && LT.Bind > CD.Device.UpdateTime && LT.Bind.AddSeconds(CheckSeconds) > Now)
+                if (!IsRecheck && LT.Bind > CD.Device.UpdateTime && LT.Bind.AddSeconds(CheckSeconds) > LocalNow)
                     continue;
-                LT.Bind = Now;
+                LT.Bind = LocalNow;
                 var IMEI = CD.Device.IMEI;
                 try
                 {
