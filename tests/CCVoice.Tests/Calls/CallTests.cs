@@ -1,8 +1,6 @@
-using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using Alsa.Net.Entitys;
 using CCVoice.Server.Entitys;
 using CCVoice.Server.Enums;
@@ -29,6 +27,7 @@ public sealed class CallTests : IDisposable
 {
     const string IMEI = "860000000000081";
     const string Account = "8001";
+    const string ICCID = "89860000000000000081";
     const int DevicePort = 26100;
     readonly string db = Path.Combine(Path.GetTempPath(), $"ccvoice-calls-{Guid.NewGuid():N}.db");
     readonly ModuleLine module = new("/dev/ttyUSB81");
@@ -48,55 +47,53 @@ public sealed class CallTests : IDisposable
         cd = Join();
     }
 
-    // TEMPORARY until CheckDevice and the periodic pass are in main: the port hooked and the
-    // SIP client made and hooked as they do it.
-    static readonly MethodInfo SpDataReceived = typeof(Engine).GetMethod("Sp_DataReceived", BindingFlags.NonPublic | BindingFlags.Static);
-    static readonly MethodInfo HookClient = typeof(Engine).GetMethod("HookClient", BindingFlags.NonPublic | BindingFlags.Static);
-
+    /// <summary>
+    /// The device as the program joins it: its stored record (SIP account, sound card) as Init loads
+    /// it, its line found and identified by CheckDevice, the binding confirmed by the module (audio
+    /// open), then one periodic pass, which makes its SIP client and hooks it to the module.
+    /// </summary>
     CallDevice Join()
     {
-        var sp = new SerialPort(module.PortName, 115200) { Encoding = Encoding.UTF8, ReadTimeout = 3000, WriteTimeout = 3000 };
-        var readLock = new object();
-        sp.DataReceived += (s, e) =>
+        var card = new AlsaDeviceInfo { CardName = "Stub", AlsaDeviceName = AlsaStub.Pcm, AlsaMixerName = AlsaStub.Mixer, UsbID = "calls-test" };
+        Engine.CallDeviceDIC[IMEI] = new CallDevice()
         {
-            lock (readLock)
-                while (sp.IsOpen && sp.BytesToRead > 0)
-                    _ = (Task)SpDataReceived.Invoke(null, [sp, s, e]);
+            Device = new CCVoiceDevice() { IMEI = IMEI, SipAccount = Account, ServerHost = $"127.0.0.1:{pbx.Port}", IsRegster = false, LocalPort = DevicePort, AlsaDevice = card },
         };
-        sp.Open();
-        var device = new CallDevice()
+        Engine.PortPatterns = ["ttyUSB81"];
+        Engine.CheckDevice(false);
+        Assert.NotNull(module.Next(CommandType.PowerOn));
+        module.Send(CommandType.DeviceInfo, IMEI, new DeviceInfo { IMEI = IMEI, ICCID = ICCID });
+        Assert.NotNull(WaitFor(() => Engine.PortDIC.TryGetValue(module.PortName, out var d) && d.Device.IsInserted ? d : null));
+
+        Engine.CheckDevice(false);
+        Assert.NotNull(module.Next(CommandType.Setup));
+        module.Send(CommandType.Setup, IMEI, new SetupData
         {
-            Port = sp.PortName,
-            SP = sp,
-            Device = new CCVoiceDevice()
-            {
-                IMEI = IMEI,
-                ICCID = "89860000000000000081",
-                SipAccount = Account,
-                ServerHost = $"127.0.0.1:{pbx.Port}",
-                IsRegster = false,
-                LocalPort = DevicePort,
-                IsInserted = true,
-                IsEnableAudio = true,
-                AlsaDevice = new AlsaDeviceInfo { CardName = "Stub", AlsaDeviceName = AlsaStub.Pcm, AlsaMixerName = AlsaStub.Mixer, UsbID = "calls-test" },
-            },
-        };
-        Engine.PortDIC[sp.PortName] = device;
-        Engine.CallDeviceDIC[IMEI] = device;
-        device.SC = Global.MainCore.UpdateAccount(device, true, 60);
-        HookClient.Invoke(null, [device]);
+            ST = SetupType.Select,
+            Key = "DeviceConnectInfo",
+            Value = new Setup_DeviceConnectInfo { LastComPort = module.PortName, LastMicDevice = card.UsbID, LastAudioDevice = card.UsbID },
+        });
+        var device = WaitFor(() => Engine.PortDIC[module.PortName].Device.IsEnableAudio ? Engine.PortDIC[module.PortName] : null);
+        Assert.NotNull(device);
+
+        typeof(Engine).GetMethod("Pass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        Assert.NotNull(device.SC);
         return device;
     }
 
     public void Dispose()
     {
-        Global.MainCore.RemoveAccount(cd.SC);
+        // Unplugged: the line closed and the SIP account stopped, then its transport.
+        Engine.PortDIC.TryRemove(module.PortName, out _);
+        Engine.DeleteDevice(cd);
         if (Core.STDIC.TryRemove(DevicePort, out var manager)) manager.Shutdown();
         Core.PortDeviceDIC.TryRemove(DevicePort, out _);
-        cd.SP.Dispose();
+        Engine.PortPatterns = ["ttyUSB*", "ttyACM*"];
         Engine.PortDIC.Clear();
         Engine.CallDeviceDIC.Clear();
         Engine.LastPortDIC.Clear();
+        Engine.CheckingDeviceDIC.Clear();
+        Engine.DeviceRetryCount.Clear();
         Engine.SL.Clear();
         Engine.MsgInQueen.Clear();
         Global.UIM = new UIModels();
@@ -324,6 +321,6 @@ public sealed class CallTests : IDisposable
         var sms = JsonConvert.DeserializeObject<SMS>(new StreamReader(ctx.Request.InputStream).ReadToEnd());
         ctx.Response.Close();
         Assert.Equal("POST", ctx.Request.HttpMethod);
-        Assert.Equal(("13800138000", "验证码 1234", IMEI, "89860000000000000081"), (sms.Phone, sms.Msg, sms.IMEI, sms.ICCID));
+        Assert.Equal(("13800138000", "验证码 1234", IMEI, ICCID), (sms.Phone, sms.Msg, sms.IMEI, sms.ICCID));
     }
 }

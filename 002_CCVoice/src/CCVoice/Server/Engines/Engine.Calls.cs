@@ -19,11 +19,6 @@ namespace CCVoice.Server.Engines
         /// <summary>User-Agent of the last incoming INVITE, read by GetIsRinning.</summary>
         static string LastUserAgent;
 
-        // TEMPORARY until Engine.Devices.cs (which declares it) is merged.
-        static partial void HookClient(CallDevice CD);
-
-        static DateTimeOffset LocalNow => DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
-
         /// <summary>
         /// Joins a device's new SIPClient to its module: an incoming SIP call makes the module dial,
         /// a remote BYE/CANCEL hangs the module up, an interrupted media hangs the call up.
