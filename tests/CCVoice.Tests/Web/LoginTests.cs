@@ -68,6 +68,14 @@ public class LoginTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ErrorPage_IsServed_WithoutSignIn()
+    {
+        var Error = await HC.GetAsync("/Error");
+        Assert.Equal(HttpStatusCode.OK, Error.StatusCode);
+        Assert.Contains("处理请求时出错", await Error.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task OnlyTheRightPassword_SetsTheCookie_AndLogoutClearsIt()
     {
         using var Account = new AccountFile("s3cret");

@@ -88,14 +88,16 @@ public class Program
         builder.Services.AddHttpClient();
 
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
-        builder.Services.AddBootstrapBlazor();
+        // The UI is Chinese whatever the host locale: under C.UTF-8 BootstrapBlazor would show its resource keys.
+        builder.Services.AddBootstrapBlazor(op => op.DefaultCultureInfo = "zh-CN");
         builder.Services.AddHttpContextAccessor();
 
         var app = builder.Build();
         // Configure the HTTP request pipeline.
         if (!app.Environment.IsDevelopment())
         {
-            app.UseExceptionHandler("/Error");
+            // A fresh scope: the failed render has already set up the scope's NavigationManager, which /Error needs again.
+            app.UseExceptionHandler("/Error", createScopeForErrors: true);
         }
 
         app.UseStaticFiles();
