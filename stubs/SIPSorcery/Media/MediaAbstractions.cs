@@ -38,7 +38,6 @@ namespace SIPSorceryMedia.Abstractions
     public interface IAudioSource
     {
         event EncodedSampleDelegate OnAudioSourceEncodedSample;
-        List<AudioFormat> GetAudioSourceFormats();
         void SetAudioSourceFormat(AudioFormat audioFormat);
         Task StartAudio();
         Task CloseAudio();

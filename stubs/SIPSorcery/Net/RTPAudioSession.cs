@@ -21,7 +21,7 @@ namespace SIPSorcery.Net
 
         public int LocalPort { get; }
         /// <summary>where RTP goes: from the remote SDP, then wherever the far end's RTP comes from</summary>
-        public IPEndPoint RemoteEndPoint { get; private set; }
+        internal IPEndPoint RemoteEndPoint { get; private set; }
         public AudioFormat Format { get; private set; }
 
         /// <summary>Binds the next free port of the range (each port tried at most once).</summary>

@@ -8,7 +8,7 @@ namespace SIPSorcery.SIP
 {
     public abstract class SIPChannel
     {
-        public IPEndPoint ListeningIPEndPoint { get; protected set; }
+        internal IPEndPoint ListeningIPEndPoint { get; private protected set; }
         public int Port => ListeningIPEndPoint.Port;
         public abstract SIPProtocolsEnum Protocol { get; }
         /// <summary>set by the transport: (channel, remote, raw message)</summary>

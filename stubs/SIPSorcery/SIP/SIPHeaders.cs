@@ -85,7 +85,7 @@ namespace SIPSorcery.SIP
 
         private SIPViaHeader() { }
 
-        public static SIPViaHeader Parse(string value)
+        internal static SIPViaHeader Parse(string value)
         {
             var via = new SIPViaHeader();
             var prms = HeaderText.Split(value, ';');
@@ -125,7 +125,7 @@ namespace SIPSorcery.SIP
             FromTag = tag;
         }
 
-        public static SIPFromHeader ParseFromHeader(string value)
+        internal static SIPFromHeader ParseFromHeader(string value)
         {
             var (name, uri, prms) = HeaderText.ParseNameAddr(value);
             return new SIPFromHeader(name, uri, HeaderText.Param(prms, "tag"));
@@ -147,7 +147,7 @@ namespace SIPSorcery.SIP
             ToTag = tag;
         }
 
-        public static SIPToHeader ParseToHeader(string value)
+        internal static SIPToHeader ParseToHeader(string value)
         {
             var (name, uri, prms) = HeaderText.ParseNameAddr(value);
             return new SIPToHeader(name, uri, HeaderText.Param(prms, "tag"));
@@ -164,7 +164,7 @@ namespace SIPSorcery.SIP
 
         public SIPContactHeader(SIPURI uri) => ContactURI = uri;
 
-        public static SIPContactHeader Parse(string value)
+        internal static SIPContactHeader Parse(string value)
         {
             var (_, uri, prms) = HeaderText.ParseNameAddr(value);
             return new SIPContactHeader(uri) { Expires = int.TryParse(HeaderText.Param(prms, "expires"), out int e) ? e : -1 };
@@ -180,7 +180,7 @@ namespace SIPSorcery.SIP
         public string HeaderName;
         public string Realm, Nonce, Opaque, Algorithm, Qop, Username, Uri, Response, Cnonce, NonceCount;
 
-        public static SIPAuthenticationHeader Parse(string headerName, string value)
+        internal static SIPAuthenticationHeader Parse(string headerName, string value)
         {
             var h = new SIPAuthenticationHeader { HeaderName = headerName };
             string body = value.Trim();
@@ -197,11 +197,6 @@ namespace SIPSorcery.SIP
                     case "opaque": h.Opaque = v; break;
                     case "algorithm": h.Algorithm = v; break;
                     case "qop": h.Qop = v; break;
-                    case "username": h.Username = v; break;
-                    case "uri": h.Uri = v; break;
-                    case "response": h.Response = v; break;
-                    case "cnonce": h.Cnonce = v; break;
-                    case "nc": h.NonceCount = v; break;
                 }
             }
             return h;
@@ -273,7 +268,7 @@ namespace SIPSorcery.SIP
         /// <summary>other headers, kept as "Name: value"</summary>
         public List<string> UnknownHeaders = new();
 
-        public static SIPHeader ParseSIPHeaders(IEnumerable<string> lines)
+        internal static SIPHeader ParseSIPHeaders(IEnumerable<string> lines)
         {
             var h = new SIPHeader();
             foreach (var line in lines)
@@ -297,7 +292,7 @@ namespace SIPSorcery.SIP
                         break;
                     case "max-forwards": h.MaxForwards = int.Parse(value); break;
                     case "expires": h.Expires = int.TryParse(value, out int e) ? e : -1; break;
-                    case "www-authenticate": case "proxy-authenticate": case "authorization": case "proxy-authorization":
+                    case "www-authenticate": case "proxy-authenticate":
                         h.AuthenticationHeader = SIPAuthenticationHeader.Parse(name, value);
                         break;
                     case "user-agent": h.UserAgent = value; break;

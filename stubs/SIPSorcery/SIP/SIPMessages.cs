@@ -21,10 +21,8 @@ namespace SIPSorcery.SIP
             return head.Concat(body).ToArray();
         }
 
-        public override string ToString() => Encoding.UTF8.GetString(GetBytes());
-
         /// <summary>Parses one SIP message; null when the text is not a SIP message.</summary>
-        public static SIPMessage Parse(byte[] buffer, int count, SIPEndPoint local, SIPEndPoint remote)
+        internal static SIPMessage Parse(byte[] buffer, int count, SIPEndPoint local, SIPEndPoint remote)
         {
             string text = Encoding.UTF8.GetString(buffer, 0, count);
             int end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
@@ -70,7 +68,7 @@ namespace SIPSorcery.SIP
         public string StatusLine => $"{Method} {URI} {SIPConstants.SIP_VERSION}";
         protected override string FirstLine => StatusLine;
 
-        public static SIPMethodsEnum ParseMethod(string text) =>
+        internal static SIPMethodsEnum ParseMethod(string text) =>
             Enum.TryParse<SIPMethodsEnum>(text.Trim(), false, out var m) ? m : SIPMethodsEnum.UNKNOWN;
 
         /// <summary>A new out-of-dialog request from localEP: fresh Via branch, Call-ID and From tag, CSeq 1, Contact at localEP.</summary>

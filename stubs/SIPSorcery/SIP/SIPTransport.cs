@@ -51,7 +51,7 @@ namespace SIPSorcery.SIP
             return new SIPEndPoint(channel.Protocol, address, channel.Port);
         }
 
-        public Task SendRequestAsync(SIPEndPoint dst, SIPRequest req)
+        internal Task SendRequestAsync(SIPEndPoint dst, SIPRequest req)
         {
             var channel = Channel(dst.Protocol);
             req.RemoteSIPEndPoint = dst;

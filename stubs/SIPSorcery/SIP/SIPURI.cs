@@ -108,8 +108,7 @@ namespace SIPSorcery.SIP
             try
             {
                 var addresses = await Dns.GetHostAddressesAsync(uri.HostName);
-                var family = preferIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
-                var ip = addresses.FirstOrDefault(a => a.AddressFamily == family) ?? addresses.FirstOrDefault();
+                var ip = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.FirstOrDefault();
                 if (ip == null) return null;
                 _cache[uri.HostName.ToLowerInvariant()] = ip;
                 return new SIPEndPoint(uri.Protocol, ip, uri.Port);

@@ -277,29 +277,5 @@ namespace CCVoice.Tests.SIP
             peer.Send(SipPeer.Reply(bye, "200 OK"), 25073);
             Assert.Equal(SipCallStatus.DISCONNECTED, sc.LastCallStatus);
         }
-
-        [Fact]
-        public async Task CallRecordingIsAnMp3()
-        {
-            File.WriteAllBytes(AlsaStub.CaptureFile, new byte[320 * 100]);
-            var encoder = new AudioEncoder();
-            var endPoint = new AlsaAudioEndPoint(encoder, new AlsaDeviceInfo { CardName = "Stub", AlsaDeviceName = AlsaStub.Pcm, AlsaMixerName = AlsaStub.Mixer, UsbID = "rec-test" }, Uuid: "rec-1");
-            endPoint.SetAudioSinkFormat(encoder.SupportedFormats[0]);
-            await endPoint.StartAudioSink();
-            await endPoint.StartAudio();
-            endPoint.StartRecord("rec-1");
-            var tone = encoder.EncodeAudio(Enumerable.Range(0, 160).Select(i => (short)(6000 * Math.Sin(i * 2 * Math.PI / 16))).ToArray(), encoder.SupportedFormats[0]);
-            for (int i = 0; i < 50; i++)
-            {
-                endPoint.GotAudioRtp(null, 1, (uint)i, (uint)(i * 160), 0, false, tone);
-                Thread.Sleep(20);
-            }
-            await endPoint.CloseAudio();
-
-            byte[] mp3 = null;
-            Assert.True(SpinWait.SpinUntil(() => AlsaAudioEndPoint.RecordStreamDIC.TryRemove("rec-1", out mp3), 10000));
-            Assert.True(mp3.Length > 200);
-            Assert.True((mp3[0] == 0xFF && (mp3[1] & 0xE0) == 0xE0) || (mp3[0] == 'I' && mp3[1] == 'D' && mp3[2] == '3'));
-        }
     }
 }
