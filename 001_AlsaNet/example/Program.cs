@@ -12,7 +12,12 @@ var settings = new SoundDeviceSettings
 using var device = AlsaDeviceBuilder.Create(settings, "example");
 using var cts = new CancellationTokenSource();
 
-try { Console.WriteLine($"playback volume: {device.PlaybackVolume}"); }
+try
+{
+    Console.WriteLine($"playback volume: {device.PlaybackVolume}");
+    device.PlaybackVolume = 80;
+    Console.WriteLine($"playback volume set to {device.PlaybackVolume}");
+}
 catch (Exception e) { Console.WriteLine($"mixer: {e.Message}"); }
 
 // 10 frames of a 500 Hz tone, 8 kHz mono S16_LE

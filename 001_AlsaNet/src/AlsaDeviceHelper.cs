@@ -2,6 +2,7 @@ using Alsa.Net.Entitys;
 using NewLife.Log;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace Alsa.Net
 {
@@ -29,10 +30,14 @@ namespace Alsa.Net
                     string[] vals = val.Split(System.Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string s in vals)
                     {
+                        // A card's line reads " 1 [X              ]: USB-Audio - ...": the card name is
+                        // the id between '[' and ']', trimmed. The indented long-name line under it,
+                        // and "--- no soundcards ---", are skipped.
+                        var m = Regex.Match(s, @"^\s*\d+\s*\[([^\]]*)\]");
+                        if (!m.Success)
+                            continue;
                         AlsaDeviceInfo ADI = new AlsaDeviceInfo();//声卡对象
-                        // Each line needs an '='; the card name is the text after it up to the
-                        // first ',', so "a=b,c" gives "b".
-                        ADI.CardName = s.Split('=', StringSplitOptions.RemoveEmptyEntries)[1]?.Split(',', StringSplitOptions.RemoveEmptyEntries)[0];
+                        ADI.CardName = m.Groups[1].Value.Trim();
                         // For card name "X" this gives "hw:CARD=X,DEV=0", and the next line gives
                         // "hw:X".
                         ADI.AlsaDeviceName = "hw:CARD=" + ADI.CardName + ",DEV=0";
@@ -41,9 +46,8 @@ namespace Alsa.Net
                         if (File.Exists(path))
                         {
                             string[] usbids = File.ReadAllLines(path);
-                            // Needs at least two lines; takes the last space-separated word before
-                            // the first ',' of the second line, so "a b c,d" gives "c".
-                            ADI.UsbID = usbids[1].Split(',', StringSplitOptions.RemoveEmptyEntries)[0].Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+                            // The kernel writes one line, "vvvv:pppp".
+                            ADI.UsbID = usbids[0].Split(',', StringSplitOptions.RemoveEmptyEntries)[0].Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
                             // Only cards with a usbid file are listed; a card name seen twice
                             // makes Add throw.
                             ADIs.Add(ADI.CardName, ADI);
@@ -80,7 +84,7 @@ namespace Alsa.Net
                 return false;
             string[] usbids = File.ReadAllLines(path);
             // 比对 usbid，确认是否为指定声卡，防止热插拔后声卡序号发生变化导致声卡无法被找到
-            return (usbids[1].Split(',', StringSplitOptions.RemoveEmptyEntries)[0].Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() == ADI.UsbID);
+            return (usbids[0].Split(',', StringSplitOptions.RemoveEmptyEntries)[0].Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() == ADI.UsbID);
         }
 
         /// <summary>

@@ -194,7 +194,7 @@ namespace Alsa.Net.Internal
                 return percent.Value;
             }
             Check(capture ? snd_mixer_selem_get_capture_volume(e, 0, out v) : snd_mixer_selem_get_playback_volume(e, 0, out v), "get volume");
-            return max == min ? 100 : (long)(v - min) * 100 / (max - min);
+            return max == min ? 100 : (long)Math.Round((double)(v - min) * 100 / (max - min));
         });
 
         /// <summary>开关 1=打开 0=静音；on 为 null 时读取</summary>

@@ -103,11 +103,18 @@ namespace CCVoice.Tests.Alsa
         }
 
         [Fact]
-        public void MixerOfAMissingCardThrowsAlsaDeviceException()
+        public void MixerSetsAndReadsVolumeInPercentAndMuteAndAMissingMixerThrows()
         {
             using var device = Create();
-            var e = Assert.Throws<AlsaDeviceException>(() => device.PlaybackVolume = 80);
-            Assert.Equal(-19, e.ErrorCode); // -ENODEV: the stand-in has a PCM but no card
+            device.PlaybackVolume = 40;
+            device.RecordingMute = true;
+            Assert.Equal((40L, true, false), (device.PlaybackVolume, device.RecordingMute, device.PlaybackMute));
+            device.PlaybackVolume = 100;
+            device.RecordingMute = false;
+
+            using var missing = AlsaDeviceBuilder.Create(new SoundDeviceSettings { MixerDeviceName = "ccvoice_no_such_mixer" }, "test");
+            var e = Assert.Throws<AlsaDeviceException>(() => missing.PlaybackVolume = 80);
+            Assert.True(e.ErrorCode < 0);
         }
     }
 }

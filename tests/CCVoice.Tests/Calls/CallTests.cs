@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using Alsa.Net.Entitys;
+using System.Runtime.InteropServices;
 using CCVoice.Server.Entitys;
 using CCVoice.Server.Enums;
 using CCVoice.Server.SIP;
@@ -12,6 +12,7 @@ using CCVoice.Tests.Support;
 using CCVoiceComm.Enums;
 using LiteDB;
 using Newtonsoft.Json;
+using SIPSorcery.Net;
 using SIPSorcery.Sys;
 
 namespace CCVoice.Tests.Calls;
@@ -39,6 +40,7 @@ public sealed class CallTests : IDisposable
     {
         Global.USBKey = "calls-test-usb-key";
         Global.UIM = new UIModels();
+        Global.UIM.SC.IsSaveUsbPortInfo = false;
         DbHelper.AppDBConnectString = db;
         Global.MainCore.RtpPortRange = new PortRange(26500, 26599);
         var capture = new byte[16000 * 30];
@@ -48,16 +50,16 @@ public sealed class CallTests : IDisposable
     }
 
     /// <summary>
-    /// The device as the program joins it: its stored record (SIP account, sound card) as Init loads
-    /// it, its line found and identified by CheckDevice, the binding confirmed by the module (audio
+    /// The device as the program joins it: its stored record (SIP account) as Init loads it, its line
+    /// found and identified by CheckDevice, the next CheckDevice binding it to the card that
+    /// /proc/asound lists (stubs/alsa/with-card.sh) and the module confirming that binding (audio
     /// open), then one periodic pass, which makes its SIP client and hooks it to the module.
     /// </summary>
     CallDevice Join()
     {
-        var card = new AlsaDeviceInfo { CardName = "Stub", AlsaDeviceName = AlsaStub.Pcm, AlsaMixerName = AlsaStub.Mixer, UsbID = "calls-test" };
         Engine.CallDeviceDIC[IMEI] = new CallDevice()
         {
-            Device = new CCVoiceDevice() { IMEI = IMEI, SipAccount = Account, ServerHost = $"127.0.0.1:{pbx.Port}", IsRegster = false, LocalPort = DevicePort, AlsaDevice = card },
+            Device = new CCVoiceDevice() { IMEI = IMEI, SipAccount = Account, ServerHost = $"127.0.0.1:{pbx.Port}", IsRegster = false, LocalPort = DevicePort },
         };
         Engine.PortPatterns = ["ttyUSB81"];
         Engine.CheckDevice(false);
@@ -66,13 +68,10 @@ public sealed class CallTests : IDisposable
         Assert.NotNull(WaitFor(() => Engine.PortDIC.TryGetValue(module.PortName, out var d) && d.Device.IsInserted ? d : null));
 
         Engine.CheckDevice(false);
-        Assert.NotNull(module.Next(CommandType.Setup));
-        module.Send(CommandType.Setup, IMEI, new SetupData
-        {
-            ST = SetupType.Select,
-            Key = "DeviceConnectInfo",
-            Value = new Setup_DeviceConnectInfo { LastComPort = module.PortName, LastMicDevice = card.UsbID, LastAudioDevice = card.UsbID },
-        });
+        var stored = ModuleLine.Payload<SetupData>(module.Next(CommandType.Setup));
+        Assert.Equal((SetupType.Update, "hw:CARD=X,DEV=0"), (stored.ST, Engine.PortDIC[module.PortName].Device.AlsaDevice?.AlsaDeviceName));
+        Assert.Equal(SetupType.Select, ModuleLine.Payload<SetupData>(module.Next(CommandType.Setup)).ST);
+        module.Send(CommandType.Setup, IMEI, new SetupData { ST = SetupType.Select, Key = "DeviceConnectInfo", Value = stored.Value });
         var device = WaitFor(() => Engine.PortDIC[module.PortName].Device.IsEnableAudio ? Engine.PortDIC[module.PortName] : null);
         Assert.NotNull(device);
 
@@ -123,11 +122,60 @@ public sealed class CallTests : IDisposable
     }
 
     /// <summary>The call's MP3 appears once the media has closed.</summary>
-    static void AssertRecorded(CDR cdr)
+    static byte[] AssertRecorded(CDR cdr)
     {
         var mp3 = Path.Combine(Global.RecordPath, cdr.StartTime.ToString("yyyyMMdd"), $"{cdr.StartTime:HHmmss}_{IMEI}_{cdr.Caller}_{cdr.Callee}.mp3");
         Assert.NotNull(WaitFor(() => File.Exists(mp3) && new FileInfo(mp3).Length > 0 ? mp3 : null, 25000));
+        var bytes = File.ReadAllBytes(mp3);
         File.Delete(mp3);
+        return bytes;
+    }
+
+    [DllImport("libmp3lame.so.0")] static extern IntPtr hip_decode_init();
+    [DllImport("libmp3lame.so.0")] static extern int hip_decode(IntPtr hip, byte[] mp3, nuint length, ref short left, ref short right);
+    [DllImport("libmp3lame.so.0")] static extern int hip_decode_exit(IntPtr hip);
+
+    /// <summary>An MP3's two channels, decoded by libmp3lame.</summary>
+    static (short[] Left, short[] Right) DecodeMp3(byte[] mp3)
+    {
+        var hip = hip_decode_init();
+        short[] left = new short[mp3.Length * 64 + 4608], right = new short[left.Length];
+        var n = 0;
+        // The first call takes the whole file, later ones what the decoder still holds: a call
+        // stops at a frame that gives no samples, such as LAME's info frame.
+        for (var length = (nuint)mp3.Length; ; length = 0)
+        {
+            var got = hip_decode(hip, mp3, length, ref left[n], ref right[n]);
+            Assert.True(got >= 0, "not an MP3");
+            if (got == 0 && length == 0)
+                break;
+            n += got;
+        }
+        hip_decode_exit(hip);
+        Assert.True(n > 0, "no samples in the MP3");
+        return (left[..n], right[..n]);
+    }
+
+    static double Rms(short[] samples) => Math.Sqrt(samples.Average(x => (double)x * x));
+
+    /// <summary>A 400 Hz PCMU tone from the server's RTP port to the device's (from its INVITE's SDP), a packet each 20 ms.</summary>
+    void SendTone(string invite, int packets)
+    {
+        var deviceRtp = new IPEndPoint(IPAddress.Loopback, int.Parse(System.Text.RegularExpressions.Regex.Match(invite, @"m=audio (\d+)").Groups[1].Value));
+        var encoder = new AudioEncoder();
+        var tone = encoder.EncodeAudio(Enumerable.Range(0, 160).Select(i => (short)(8000 * Math.Sin(i * 2 * Math.PI / 20))).ToArray(), encoder.SupportedFormats[0]);
+        for (ushort seq = 0; seq < packets; seq++)
+        {
+            var packet = new byte[12 + 160];
+            packet[0] = 0x80;
+            packet[2] = (byte)(seq >> 8);
+            packet[3] = (byte)seq;
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder(seq * 160)).CopyTo(packet, 4);
+            packet[11] = 1;
+            tone.CopyTo(packet, 12);
+            rtp.Send(packet, packet.Length, deviceRtp);
+            Thread.Sleep(20);
+        }
     }
 
     static string FromUser(string request) => System.Text.RegularExpressions.Regex.Match(SipPeer.Header(request, "From"), "sip:([^@]*)@").Groups[1].Value;
@@ -164,7 +212,16 @@ public sealed class CallTests : IDisposable
             var answer = NextCall();
             Assert.Equal((CallStatus.Answer, DirectionType.Outgoing), (answer.CS, answer.DT));
 
-            Thread.Sleep(1200);
+            // The card's capture reaches the server as PCMU RTP; the server's tone goes back to the card.
+            var encoder = new AudioEncoder();
+            var capture = File.ReadAllBytes(AlsaStub.CaptureFile);
+            var sent = encoder.EncodeAudio(Enumerable.Range(0, capture.Length / 2).Select(i => BitConverter.ToInt16(capture, i * 2)).ToArray(), encoder.SupportedFormats[0]);
+            rtp.Client.ReceiveTimeout = 5000;
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            var packet = rtp.Receive(ref from);
+            Assert.Equal((0, 12 + 160), (packet[1] & 0x7F, packet.Length));
+            Assert.Contains(Convert.ToHexString(packet, 12, 160), Convert.ToHexString(sent));
+            SendTone(invite, 60);
             var deviceTag = SipPeer.Param(SipPeer.Header(invite, "From"), "tag");
             pbx.Send(pbx.Request("BYE", "pbx", Account, SipPeer.Header(invite, "Call-ID"), 1, deviceTag, DevicePort), DevicePort);
             pbx.Receive("SIP/2.0 200", "BYE");
@@ -180,7 +237,9 @@ public sealed class CallTests : IDisposable
             Assert.NotNull(d.LastCallTime);
             Assert.Contains(cdr.CallID, WaitFor(() => File.Exists(cdrFile) ? File.ReadAllText(cdrFile) : null));
 
-            AssertRecorded(cdr);
+            // Both sides are in the MP3: the server's audio on the left, the card's on the right.
+            var (left, right) = DecodeMp3(AssertRecorded(cdr));
+            Assert.True(Rms(left) > 1000 && Rms(right) > 1000, $"left {Rms(left):F0}, right {Rms(right):F0}");
         }
         finally
         {
@@ -281,18 +340,7 @@ public sealed class CallTests : IDisposable
             pbx.Send(Answer(invite), DevicePort);
             Assert.Equal(CallStatus.Answer, NextCall().CS);
             // The far end's audio goes to the card.
-            var deviceRtp = int.Parse(System.Text.RegularExpressions.Regex.Match(invite, @"m=audio (\d+)").Groups[1].Value);
-            for (ushort seq = 0; seq < 50; seq++)
-            {
-                var packet = new byte[12 + 160];
-                packet[0] = 0x80;
-                packet[2] = (byte)(seq >> 8);
-                packet[3] = (byte)seq;
-                BitConverter.GetBytes(IPAddress.HostToNetworkOrder(seq * 160)).CopyTo(packet, 4);
-                packet[11] = 1;
-                rtp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, deviceRtp));
-                Thread.Sleep(20);
-            }
+            SendTone(invite, 50);
 
             pbx.Receive("BYE ");
             Assert.Equal(CallStatus.Hangup, NextCall().CS);

@@ -1,4 +1,3 @@
-using Alsa.Net.Entitys;
 using CCVoice.Server.Engines;
 using CCVoice.Server.Entitys;
 using CCVoice.Server.Enums;
@@ -28,6 +27,7 @@ public sealed class DeviceLineTests : IDisposable
         DbHelper.AppDBConnectString = DbFile;
         Engine.PortPatterns = ["ttyUSB7*"];
         Global.UIM.SC.IsAutoCheckUSB = false;
+        Global.UIM.SC.IsSaveUsbPortInfo = false;
         // Only tests set this: the licence check is what normally does.
         Global.IsAuthed = true;
     }
@@ -189,21 +189,24 @@ public sealed class DeviceLineTests : IDisposable
     }
 
     [Fact]
-    public void Bound_card_confirmed_by_the_module_opens_the_audio()
+    public void A_free_card_is_bound_stored_on_the_module_and_its_confirmation_opens_the_audio()
     {
         var line = Plug("/dev/ttyUSB79");
         var cd = Identify(line);
-        cd.Device.AlsaDevice = new AlsaDeviceInfo { CardName = "Module", UsbID = "1e0e:9001" };
 
+        // The card that /proc/asound lists (stubs/alsa/with-card.sh): card X, USB id 0d8c:0014.
         Engine.CheckDevice(true);
+        var update = ModuleLine.Payload<SetupData>(line.Next(CommandType.Setup));
+        Assert.Equal((SetupType.Update, "DeviceConnectInfo"), (update.ST, update.Key));
+        var stored = Newtonsoft.Json.JsonConvert.DeserializeObject<Setup_DeviceConnectInfo>(update.Value.ToString());
+        Assert.Equal(("/dev/ttyUSB79", "0d8c:0014", "0d8c:0014"), (stored.LastComPort, stored.LastMicDevice, stored.LastAudioDevice));
+        Assert.Equal(("X", "hw:CARD=X,DEV=0", "hw:X"), (cd.Device.AlsaDevice.CardName, cd.Device.AlsaDevice.AlsaDeviceName, cd.Device.AlsaDevice.AlsaMixerName));
+        Assert.True(DbHelper.IsExistData<CCVoiceDevice>(BsonExpression.Create("_id=@0", IMEI), out var record));
+        Assert.Equal("0d8c:0014", record.AlsaDevice?.UsbID);
+
         var select = line.Next(CommandType.Setup);
         Assert.Equal(SetupType.Select, ModuleLine.Payload<SetupData>(select).ST);
-        line.Send(CommandType.Setup, IMEI, new SetupData
-        {
-            ST = SetupType.Select,
-            Key = "DeviceConnectInfo",
-            Value = new Setup_DeviceConnectInfo { LastComPort = "/dev/ttyUSB79", LastMicDevice = "1e0e:9001", LastAudioDevice = "1e0e:9001" },
-        });
+        line.Send(CommandType.Setup, IMEI, new SetupData { ST = SetupType.Select, Key = "DeviceConnectInfo", Value = stored });
         var open = line.Next(CommandType.DeviceControl);
         Assert.Equal((DeviceType.Audio, ControlType.Open), (ModuleLine.Payload<ControlData>(open).DT, ModuleLine.Payload<ControlData>(open).CT));
         WaitUntil(() => cd.Device.IsEnableAudio);
