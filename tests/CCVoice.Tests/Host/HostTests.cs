@@ -170,11 +170,9 @@ public sealed class HostTests : IDisposable
         return listener;
     }
 
-    [Fact]
-    public async Task A_newer_version_is_announced_then_unpacked_over_the_program_and_the_service_restarted()
+    /// <summary>Engine.CheckUpdate, and the version it announced through Global.OnHasNewVersion.</summary>
+    static async Task<AppUpgradeInfo> CheckUpdateAnnounced()
     {
-        var unpacked = Path.Combine(AppContext.BaseDirectory, "ccvoice-upgrade-test");
-        using var server = UpdateServer("99.0.0");
         var announced = new TaskCompletionSource<AppUpgradeInfo>();
         Action<AppUpgradeInfo> handler = info => announced.TrySetResult(info);
         Global.OnHasNewVersion += handler;
@@ -182,7 +180,22 @@ public sealed class HostTests : IDisposable
         {
             Engine.CheckUpdate();
             Assert.Same(announced.Task, await Task.WhenAny(announced.Task, Task.Delay(10000)));
-            Assert.Equal("99.0.0", announced.Task.Result.NewVersionStr);
+            return announced.Task.Result;
+        }
+        finally
+        {
+            Global.OnHasNewVersion -= handler;
+        }
+    }
+
+    [Fact]
+    public async Task A_newer_version_is_announced_then_unpacked_over_the_program_and_the_service_restarted()
+    {
+        var unpacked = Path.Combine(AppContext.BaseDirectory, "ccvoice-upgrade-test");
+        using var server = UpdateServer("99.0.0");
+        try
+        {
+            Assert.Equal("99.0.0", (await CheckUpdateAnnounced()).NewVersionStr);
             Assert.True(Global.IsNewVersion);
 
             // IsAutoUpdate (on by default) installs it at once: no call is up.
@@ -191,7 +204,6 @@ public sealed class HostTests : IDisposable
         }
         finally
         {
-            Global.OnHasNewVersion -= handler;
             if (Directory.Exists(unpacked)) Directory.Delete(unpacked, true);
         }
     }
@@ -201,21 +213,10 @@ public sealed class HostTests : IDisposable
     {
         Global.UIM.SC.IsAutoUpdate = false;
         using var server = UpdateServer("99.0.0");
-        var announced = new TaskCompletionSource<AppUpgradeInfo>();
-        Action<AppUpgradeInfo> handler = info => announced.TrySetResult(info);
-        Global.OnHasNewVersion += handler;
-        try
-        {
-            Engine.CheckUpdate();
-            Assert.Same(announced.Task, await Task.WhenAny(announced.Task, Task.Delay(10000)));
-            await Task.Delay(1500);
-            Assert.False(File.Exists(commands));
-            Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, "ccvoice-upgrade-test")));
-        }
-        finally
-        {
-            Global.OnHasNewVersion -= handler;
-        }
+        await CheckUpdateAnnounced();
+        await Task.Delay(1500);
+        Assert.False(File.Exists(commands));
+        Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, "ccvoice-upgrade-test")));
     }
 
     [Fact]
