@@ -85,10 +85,25 @@ namespace CCVoice.Tests.SIP
             var cd = devices.Single();
 
             Assert.NotEqual(25077, cd.Device.LocalPort);
-            Assert.Equal(cd.Device.LocalPort, Core.STDIC[25077].Port);
+            // filed under the port it got, where the check pass looks it up with the port's devices
+            Assert.Equal(cd.Device.LocalPort, Core.STDIC[cd.Device.LocalPort].Port);
             Assert.Contains(cd, Core.PortDeviceDIC[cd.Device.LocalPort]);
-            Core.STDIC.TryRemove(25077, out var manager);
-            manager.Shutdown();
+        }
+
+        [Fact]
+        public void AnUpdateToAnotherAccountStopsTheDevicesOldClient()
+        {
+            var peer = Peer(25079);
+            var old = Client(25080, 25079, register: true);
+            peer.Send(SipPeer.Reply(peer.Receive("REGISTER"), "200 OK", "Contact: <sip:8001@127.0.0.1:25080>;expires=60\r\n"), 25080);
+            Assert.True(SpinWait.SpinUntil(() => old.Account.IsRegistered, 5000));
+
+            var cd = devices.Single();
+            cd.Device.SipAccount = "8002";
+            cd.SC = core.UpdateAccount(cd, false, 60);
+
+            Assert.Equal("8002", cd.SC.UserName);
+            Assert.False(old.Account.IsRegistered);
         }
 
         [Fact]

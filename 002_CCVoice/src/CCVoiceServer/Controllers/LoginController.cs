@@ -15,11 +15,11 @@ namespace CCVoiceServer.Controllers
         {
             var claims = new List<Claim>();
             LoginData loginData = new LoginData();
-            if (Keys != null && Global.LoginBuffDic.ContainsKey(Keys))
+            if (Keys != null && Global.LoginBuffDic.TryGetValue(Keys, out var Buffered))
             {
                 // The key's stored login time is compared against the current UTC time shifted by
                 // Global.DateTimeZoneOffset seconds, so both sides must use the same offset.
-                DateTimeOffset tprimaltime = Global.LoginBuffDic[Keys].LoginTime;
+                DateTimeOffset tprimaltime = Buffered.LoginTime;
                 DateTimeOffset tInt = DateTimeOffset.UtcNow;
                 tInt = tInt.AddSeconds(Global.DateTimeZoneOffset);
                 // A key is accepted only if it was stored less than 30 seconds ago; older or

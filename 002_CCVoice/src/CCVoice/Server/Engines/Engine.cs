@@ -276,9 +276,9 @@ namespace CCVoice.Server.Engines
                                                             await SendData(sp, DD.IMEI, CommandType.DeviceStatus);
                                                         });
                                                     }
-                                                    // The counter is incremented even after the entry
-                                                    // may have been removed by the task above.
-                                                    PortDIC[PortName].ICCIDReloadCount++;
+                                                    // The entry may have been removed by the task above.
+                                                    if (PortDIC.TryGetValue(PortName, out var Reloading))
+                                                        Reloading.ICCIDReloadCount++;
                                                 }
                                                 else
                                                 {
@@ -432,9 +432,8 @@ namespace CCVoice.Server.Engines
                                         else if (CD.DT == DirectionType.Incoming)
                                         {
                                             // This logging line runs before the key check below,
-                                            // so it relies on the IMEI being present in
-                                            // CallDeviceDIC and its SC being set.
-                                            Global.Logger.Info($"Device {DD.IMEI} Device Answered, Phone[{CD.Phone}] DT[{CallDeviceDIC[DD.IMEI].SC!.DT}] Callee[{CallDeviceDIC[DD.IMEI].Cdr?.Callee}]!");
+                                            // so it reads the device and its SC null-safely.
+                                            Global.Logger.Info($"Device {DD.IMEI} Device Answered, Phone[{CD.Phone}] DT[{CallDeviceDIC.GetValueOrDefault(DD.IMEI)?.SC?.DT}] Callee[{CallDeviceDIC.GetValueOrDefault(DD.IMEI)?.Cdr?.Callee}]!");
                                             if (!CallDeviceDIC.ContainsKey(DD.IMEI))
                                                 break;
                                             if (CallDeviceDIC[DD.IMEI].SC == null || CallDeviceDIC[DD.IMEI].SC!.LastCallStatus == SipCallStatus.CONFIRMED)

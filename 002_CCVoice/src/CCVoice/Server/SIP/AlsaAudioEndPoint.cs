@@ -133,21 +133,20 @@ namespace CCVoice.Server.SIP
 
             alsaSoundDevice = AlsaDeviceBuilder.Create(SDS, uuid);//创建设备
 
-            // Only one endpoint may own a USB card at a time. An earlier endpoint that has not
-            // been cancelled is closed first, because Close removes its entry under the same key
-            // and frees the device.
+            // Only one endpoint may own a USB card at a time. An earlier endpoint that still holds
+            // its device (also one cancelled because the card went offline) is closed first,
+            // because Close removes its entry under the same key and frees the device.
             if (AlsaSoundDeviceDic.ContainsKey(ADI.UsbID))
             {
                 Global.Logger.Warn($"{uuid} {aDI.CardName} Create 关闭上一次媒体开始");
 
-                if (AlsaSoundDeviceDic[ADI.UsbID].cts.IsCancellationRequested == false)
+                if (AlsaSoundDeviceDic[ADI.UsbID].AlsaSoundDevice != null)
                 {
                     AlsaSoundDeviceDic[ADI.UsbID].Close();
                 }
                 Global.Logger.Warn($"{uuid} {aDI.CardName} Create 关闭上一次媒体结束");
             }
-            // TryAdd does not overwrite. If the earlier entry was left in place, this endpoint is
-            // not registered.
+            // TryAdd does not overwrite: the earlier entry has been removed by its Close above.
             AlsaSoundDeviceDic.TryAdd(ADI.UsbID, this);//记录当前声卡内存
 
             AlsaSoundDevice.OnDeviceNotFound += (device) =>
@@ -268,9 +267,9 @@ namespace CCVoice.Server.SIP
                     }
                     catch (Exception)
                     {
-                        L?.Info($"媒体中断检测已退出");
-                        Global.Logger.Error($"媒体中断检测已退出 " + e.ToString());
                     }
+                    L?.Info($"媒体中断检测已退出");
+                    Global.Logger.Error($"媒体中断检测已退出 " + e.ToString());
                 }
 
             }, null, -1, 1500);
@@ -565,8 +564,8 @@ namespace CCVoice.Server.SIP
                         while (cts.IsCancellationRequested == false && i < 500)
                         {
                             // SpkWaveProvider is set by StartAudioSink. If recording starts before
-                            // that, this throws, and the finally block saves whatever has been
-                            // encoded so far.
+                            // that, this throws: the failure is logged, and the finally block saves
+                            // whatever has been encoded so far.
                             if (SpkWaveProvider.Length == 0)
                             {
                                 i++;
@@ -605,8 +604,9 @@ namespace CCVoice.Server.SIP
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Global.Logger.Error($"{uuid} {aDI.CardName} 录音失败 " + e.Message);
                 }
 
                 finally
@@ -642,7 +642,8 @@ namespace CCVoice.Server.SIP
         /// <summary>
         /// Close may be called from several places: CloseAudio, CloseAudioSink, and a new endpoint
         /// taking over the card. The lock on the shared dictionary keeps teardowns of different
-        /// endpoints from running at the same time.
+        /// endpoints from running at the same time; the first one frees the device, and later calls
+        /// find it gone and do nothing.
         /// </summary>
         private void Close()
         {
@@ -659,6 +660,7 @@ namespace CCVoice.Server.SIP
             {
                 lock (AlsaSoundDeviceDic)
                 {
+                    if (AlsaSoundDevice == null) return;
                     // The mic handler is unsubscribed and the token cancelled before the device is
                     // closed, and the 200 ms pause gives running play and record loops time to see
                     // the cancel. Each close step is wrapped separately so that one failure does
@@ -692,8 +694,9 @@ namespace CCVoice.Server.SIP
                     {
                     }
                     // This removes the entry by UsbID whichever endpoint holds it, so it must run
-                    // only after this endpoint's own device is freed.
+                    // only after this endpoint's own device is freed, and only once.
                     AlsaSoundDeviceDic.Remove(ADI.UsbID);
+                    alsaSoundDevice = null;
                     Global.Logger.Warn($"{uuid} {aDI.CardName} 结束关闭声卡");
                 }
             }
@@ -770,15 +773,14 @@ namespace CCVoice.Server.SIP
                         var s = sampleWaveBuff.ShortBuffer[i];
                         // The channel is picked by IsLeft: true puts the sample on the left and
                         // silences the right, false does the reverse. The left side is also scaled
-                        // by 1.2, and because the cast does not clamp, a sample above about 27300
-                        // in size wraps to the opposite sign.
-                        bytesWaveBuff.ShortBuffer[point++] = IsLeft.Value ? (short)(s * 1.2f) : (short)0;
+                        // by 1.2, clamped to the 16-bit range.
+                        bytesWaveBuff.ShortBuffer[point++] = IsLeft.Value ? (short)Math.Clamp(s * 1.2f, short.MinValue, short.MaxValue) : (short)0;
                         bytesWaveBuff.ShortBuffer[point++] = IsLeft.Value ? (short)0 : s;
                     }
-                    // Each mono sample becomes 4 output bytes. When the queue runs short this
-                    // returns fewer bytes than asked, and a short read lets the mixer drop this
-                    // input.
-                    return len * 4;
+                    // Each mono sample becomes 4 output bytes. When the queue runs short the rest
+                    // is silence, since a short read would make the mixer drop this input.
+                    Array.Clear(buffer, len * 4, count - len * 4);
+                    return count;
                 }
                 else
                 {
@@ -787,7 +789,8 @@ namespace CCVoice.Server.SIP
                         if (DataBuff.TryDequeue(out byte B) == false) break;
                         buffer[result - 1] = B;
                     }
-                    return result - 1;
+                    Array.Clear(buffer, result - 1, count - (result - 1));
+                    return count;
                 }
 
 

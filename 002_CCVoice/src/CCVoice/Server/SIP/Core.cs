@@ -82,88 +82,93 @@ namespace CCVoice.Server.SIP
                             Global.Logger.Info("超时检测开始");
                             foreach (var item in PortDeviceDIC)
                             {
-                                // OldClient is a lazy query, so each RemoveAll test walks the list
-                                // again; it drops devices whose LocalPort has since moved to
-                                // another port, and null Device entries too.
-                                var OldClient = item.Value.Where(J => J.Device?.LocalPort != item.Key);
-                                item.Value.RemoveAll(J => OldClient.Contains(J));
-
-                                try
+                                // The list is locked while it is walked and pruned, as
+                                // AddSIPClient adds to it on another thread.
+                                lock (item.Value)
                                 {
+                                    // OldClient is a lazy query, so each RemoveAll test walks the list
+                                    // again; it drops devices whose LocalPort has since moved to
+                                    // another port, and null Device entries too.
+                                    var OldClient = item.Value.Where(J => J.Device?.LocalPort != item.Key);
+                                    item.Value.RemoveAll(J => OldClient.Contains(J));
 
-                                    if (item.Value.Count == 0)
-                                    {
-                                        STDIC[item.Key].Shutdown();
-                                        STDIC.Remove(item.Key);
-                                        PortDeviceDIC.Remove(item.Key);
-                                        continue;
-                                    }
-                                    var TimeOutCount = item.Value.Where(J => J.IsTimeOut).Count();
-                                    // Restart needs at least one timeout and at least half the
-                                    // port's devices timed out: with 5 devices, 3 are needed (3 >=
-                                    // 2.5); with 4, 2 are enough.
-                                    if (TimeOutCount > 0 && TimeOutCount >= item.Value.Count / 2.0d)
+                                    try
                                     {
 
-                                        // A transport started within the last 40 seconds is left
-                                        // alone, so accounts get time to register before the port
-                                        // is judged again.
-                                        if (STDIC[item.Key].StartedTime.AddSeconds(40) <
-                                            DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset))
+                                        if (item.Value.Count == 0)
                                         {
-                                            Global.Logger.Info($"Port:{item.Key}检测到SIP登录超时,开始重新初始化Port:{item.Key}");
-                                            // Each account is removed and shut down before the
-                                            // transport stops, and SC is cleared so the device is
-                                            // seen as having no client.
-                                            foreach (var Sc in item.Value)
-                                            {
-                                                RemoveAccount(Sc.SC);
-                                                Sc.SC = null;
-                                            }
-
-
-                                            // The transport must be removed from STDIC before
-                                            // GetManager, otherwise GetManager would hand back the
-                                            // stopped instance.
                                             STDIC[item.Key].Shutdown();
                                             STDIC.Remove(item.Key);
-                                            Global.Logger.Info($"Port[{item.Key}]关闭注册代理及传输代理完成");
-                                            Thread.Sleep(1000);
-                                            Global.Logger.Info($"Port[{item.Key}]开始初始化");
-                                            var manager = GetManager(item.Key);
-                                            Global.Logger.Info($"Port[{item.Key}]初始化传输代理{item.Key}=>{item.Key}");
-                                            // When the new transport came up on a different port,
-                                            // this port's device list is dropped from
-                                            // PortDeviceDIC.
-                                            if (manager.Port != item.Key)
-                                            {
-                                                PortDeviceDIC.Remove(item.Key);
-                                            }
-
-                                            Global.Logger.Info($"Port[{item.Key}]重设设备状态");
-                                            // IsTimeOut is reset so the same devices do not
-                                            // trigger another restart on the next pass.
-                                            Parallel.ForEach(item.Value, J =>
-                                            {
-                                                J.SC = null;
-                                                J.IsTimeOut = false;
-                                            });
-
-                                            Global.Logger.Info($"Port[{item.Key}]已重新初始化Core");
-
+                                            PortDeviceDIC.Remove(item.Key);
                                             continue;
                                         }
+                                        var TimeOutCount = item.Value.Where(J => J.IsTimeOut).Count();
+                                        // Restart needs at least one timeout and at least half the
+                                        // port's devices timed out: with 5 devices, 3 are needed (3 >=
+                                        // 2.5); with 4, 2 are enough.
+                                        if (TimeOutCount > 0 && TimeOutCount >= item.Value.Count / 2.0d)
+                                        {
+
+                                            // A transport started within the last 40 seconds is left
+                                            // alone, so accounts get time to register before the port
+                                            // is judged again.
+                                            if (STDIC[item.Key].StartedTime.AddSeconds(40) <
+                                                DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset))
+                                            {
+                                                Global.Logger.Info($"Port:{item.Key}检测到SIP登录超时,开始重新初始化Port:{item.Key}");
+                                                // Each account is removed and shut down before the
+                                                // transport stops, and SC is cleared so the device is
+                                                // seen as having no client.
+                                                foreach (var Sc in item.Value)
+                                                {
+                                                    RemoveAccount(Sc.SC);
+                                                    Sc.SC = null;
+                                                }
+
+
+                                                // The transport must be removed from STDIC before
+                                                // GetManager, otherwise GetManager would hand back the
+                                                // stopped instance.
+                                                STDIC[item.Key].Shutdown();
+                                                STDIC.Remove(item.Key);
+                                                Global.Logger.Info($"Port[{item.Key}]关闭注册代理及传输代理完成");
+                                                Thread.Sleep(1000);
+                                                Global.Logger.Info($"Port[{item.Key}]开始初始化");
+                                                var manager = GetManager(item.Key);
+                                                Global.Logger.Info($"Port[{item.Key}]初始化传输代理{item.Key}=>{item.Key}");
+                                                // When the new transport came up on a different port,
+                                                // this port's device list is dropped from
+                                                // PortDeviceDIC.
+                                                if (manager.Port != item.Key)
+                                                {
+                                                    PortDeviceDIC.Remove(item.Key);
+                                                }
+
+                                                Global.Logger.Info($"Port[{item.Key}]重设设备状态");
+                                                // IsTimeOut is reset so the same devices do not
+                                                // trigger another restart on the next pass.
+                                                Parallel.ForEach(item.Value, J =>
+                                                {
+                                                    J.SC = null;
+                                                    J.IsTimeOut = false;
+                                                });
+
+                                                Global.Logger.Info($"Port[{item.Key}]已重新初始化Core");
+
+                                                continue;
+                                            }
+                                        }
+                                        Global.Logger.Debug("未达到触发条件.");
                                     }
-                                    Global.Logger.Debug("未达到触发条件.");
-                                }
-                                catch (Exception)
-                                {
+                                    catch (Exception)
+                                    {
 
-                                    // A failure on one port is logged and the loop moves on to the
-                                    // next port.
-                                    Global.Logger.Error($"{item.Key}检测失败.");
-                                }
+                                        // A failure on one port is logged and the loop moves on to the
+                                        // next port.
+                                        Global.Logger.Error($"{item.Key}检测失败.");
+                                    }
 
+                                }
                             }
                             Global.Logger.Info("超时检测结束");
                         }
@@ -213,9 +218,10 @@ namespace CCVoice.Server.SIP
                 SIPTransportManager sipTransportManager = new SIPTransportManager();
                 sipTransportManager.IncomingCall += SIPCallIncoming;
                 // Blocks until InitialiseSIP finishes; the resulting Port may differ from the one
-                // asked for, and callers check for that.
+                // asked for, and callers check for that. The transport is filed under the port it
+                // got, where its devices are grouped.
                 sipTransportManager.InitialiseSIP(Port).Wait();
-                STDIC.TryAdd(Port, sipTransportManager);
+                STDIC.TryAdd(sipTransportManager.Port, sipTransportManager);
                 return sipTransportManager;
             }
 
@@ -249,17 +255,15 @@ namespace CCVoice.Server.SIP
                 
                 _sipClients.TryAdd(cd.Device.SipAccount,result);
 
-                // A device appears at most once in a port's list, even when it is added again.
-                if (PortDeviceDIC.ContainsKey(manager.Port))
+                // A device appears at most once in a port's list, even when it is added again. The
+                // list is locked, as the check thread walks and prunes it.
+                var PortDevices = PortDeviceDIC.GetOrAdd(manager.Port, _ => new List<CallDevice>());
+                lock (PortDevices)
                 {
-                    if (!PortDeviceDIC[manager.Port].Contains(cd))
+                    if (!PortDevices.Contains(cd))
                     {
-                        PortDeviceDIC[manager.Port].Add(cd);
+                        PortDevices.Add(cd);
                     }
-                }
-                else
-                {
-                    PortDeviceDIC.TryAdd(manager.Port, new List<CallDevice>() { cd });
                 }
 
                 return result;
@@ -283,10 +287,10 @@ namespace CCVoice.Server.SIP
 
 
 
-            // Also clears the entry under the device's current client user name, which may differ
-            // from Device.SipAccount.
-            if (cd.SC?.Account != null)
-                _sipClients.Remove(cd.SC.UserName);
+            // Also removes and stops the device's current client, whose user name may differ from
+            // Device.SipAccount.
+            if (cd.SC != null)
+                RemoveAccount(cd.SC);
 
             return AddSIPClient(cd, IsUseServerExpire,ExpireSec);
         }
@@ -333,7 +337,7 @@ namespace CCVoice.Server.SIP
             var from = sipRequest.Header.From;
             var to = sipRequest.Header.To;
 
-            if (_sipClients.ContainsKey(from.FromURI.User))
+            if (from.FromURI.User != null && _sipClients.ContainsKey(from.FromURI.User))
             {
 
 
@@ -356,8 +360,8 @@ namespace CCVoice.Server.SIP
                 }
 
                 // Requests with no remote address, or from any address other than the account's
-                // server, are rejected.
-                if (remoteAddress == null || !serviceEP.Address.Equals(remoteAddress))
+                // server (or when that server does not resolve), are rejected.
+                if (remoteAddress == null || serviceEP == null || !serviceEP.Address.Equals(remoteAddress))
                 {
 
                     Global.Logger.Info($"新请求：From[{from}] To[{to}] {remoteAddress}-{_sipClients[from.FromURI.User].SipServer} -----> IP Not Passed!");

@@ -34,8 +34,8 @@ public class LinuxCmdEvent
                 p.StartInfo.Arguments = "-c \"" + cmd + "\"";
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.RedirectStandardOutput = true;
-                // Standard error is redirected but never read, so its lines are not passed to
-                // OnMessageReceived.
+                // Standard error is redirected and drained (so a command that writes much there does
+                // not block), but its lines are not passed to OnMessageReceived.
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.StandardOutputEncoding = Encoding.UTF8;
                 p.OutputDataReceived += (s, e) =>
@@ -54,6 +54,7 @@ public class LinuxCmdEvent
                 p.EnableRaisingEvents = true;
                 p.Start();
                 p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 p.WaitForExit();
             }
             catch (Exception ex)
@@ -68,12 +69,13 @@ public class LinuxCmdEvent
 
     public void Stop()
     {
-        // The token is never handed to the thread or the process, so cancelling it does not affect
-        // them.
+        // The token is never handed to the thread or the process; the command is ended by the
+        // kill below.
         cts.Cancel();
         if (p != null)
         {
-            // Close frees the handle but does not kill the bash process.
+            // Kill ends the bash process and what it started; Close then frees the handle.
+            p.Kill(true);
             p.Close();
         }
     }
