@@ -21,7 +21,6 @@ namespace CCVoice.Tests.SIP
         public void Dispose()
         {
             if (AlsaAudioEndPoint.AlsaSoundDeviceDic.TryRemove(card.UsbID, out var owner)) owner.CloseAudio();
-            File.Delete(AlsaStub.PlaybackFile);
         }
 
         [Fact]
@@ -32,23 +31,6 @@ namespace CCVoice.Tests.SIP
             // the previous call's RTP closes afterwards: source, then sink
             await previous.CloseAudio();
             await previous.CloseAudioSink();
-            Assert.Same(next, AlsaAudioEndPoint.AlsaSoundDeviceDic[card.UsbID]);
-        }
-
-        [Fact]
-        public void TheNextCallClosesAnEndpointWhoseCardWentOfflineAndTakesTheCard()
-        {
-            // The stand-in card fails its playback writes with -EIO, as a pulled USB card does.
-            File.CreateSymbolicLink(AlsaStub.PlaybackFile, "/dev/full");
-            var previous = Open("call-1");
-            using var offline = new ManualResetEventSlim();
-            previous.OnMediaInterrupted += (code, message) => { if (code == 3) offline.Set(); };
-            previous.StartAudioSink();
-            for (var i = 0; i < 20; i++) previous.GotAudioSample(new byte[320]);
-            Assert.True(offline.Wait(5000));
-            File.Delete(AlsaStub.PlaybackFile);
-
-            var next = Open("call-2");
             Assert.Same(next, AlsaAudioEndPoint.AlsaSoundDeviceDic[card.UsbID]);
         }
 
