@@ -70,8 +70,8 @@ public class Program
 
         builder.Services.Configure<KestrelServerOptions>(builder.Configuration.GetSection("Kestrel"));
         builder.Services.AddResponseCompression();
-        builder.Services.AddAuthentication("Cookies")
-            .AddCookie("Cookies", Options =>
+        builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+            .AddCookie(CookieAuthenticationDefaults.AuthenticationScheme, Options =>
             {
                 Options.Cookie.Name = "CCVoice.Server.Cookie";
                 Options.LoginPath = "/Login";

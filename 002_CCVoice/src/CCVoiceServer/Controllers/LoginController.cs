@@ -43,7 +43,7 @@ namespace CCVoiceServer.Controllers
             claims.Add(new Claim(ClaimTypes.Role, "Admin"));
             claims.Add(new Claim(ClaimTypes.UserData, Newtonsoft.Json.JsonConvert.SerializeObject(loginData)));
             // Signs in with the default authentication scheme, which issues the cookie.
-            await HttpContext.SignInAsync(new ClaimsPrincipal(new ClaimsIdentity(claims, "CCVOICE")));                   
+            await HttpContext.SignInAsync(new ClaimsPrincipal(new ClaimsIdentity(claims, Global.ClaimName)));                   
             return Redirect("/");
         }
     }

@@ -157,7 +157,7 @@ namespace CCVoice.Server.Engines
                                     // Audio stays disabled after identification. The PowerOn case
                                     // resets it the same way.
                                     PortDIC[PortName].Device.IsEnableAudio = false;
-                                    PortDIC[PortName].Device.UpdateTime = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
+                                    PortDIC[PortName].Device.UpdateTime = LocalNow;
                                     // A module that reports its info again is no longer marked for
                                     // recheck.
                                     DeviceIsReCheck.Remove(DeviceInfo.IMEI);
@@ -609,7 +609,7 @@ namespace CCVoice.Server.Engines
                                             switch (SetupData.ST)
                                             {
                                                 case SetupType.Select:
-                                                    if (SetupData.Key == "DeviceConnectInfo")
+                                                    if (SetupData.Key == nameof(DeviceSetupKeys.DeviceConnectInfo))
                                                     {
                                                         if (SetupData.Value != null)
                                                         {

@@ -447,7 +447,7 @@ namespace CCVoice.Server.SIP
                 // The duration passed is 20 ms worth of RTP clock ticks, for example 8000 / 1000 *
                 // 20 = 160 at 8 kHz. It is fixed and does not depend on buffer.Length, so the
                 // device must deliver 20 ms frames.
-                OnAudioSourceEncodedSample?.Invoke((uint)(_audioFormatManager.SelectedFormat.RtpClockRate / 1000) * 20, encodedSample);
+                OnAudioSourceEncodedSample?.Invoke((uint)(_audioFormatManager.SelectedFormat.RtpClockRate / 1000) * AUDIO_SAMPLE_PERIOD_MILLISECONDS, encodedSample);
                 L?.Info($"★已发送{encodedSample.Length}byte被叫声音数据");
             }
             catch (Exception)

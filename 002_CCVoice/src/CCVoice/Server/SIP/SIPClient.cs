@@ -207,7 +207,7 @@ namespace CCVoice.Server.SIP
                     var uac = new UACInviteTransaction(_transport, invite, server);
                     uac.ProvisionalResponse += async r =>
                     {
-                        if (r.StatusCode == 100 || _hangupRequested) return;
+                        if (r.Status == SIPResponseStatusCodesEnum.Trying || _hangupRequested) return;
                         if (r.Status == SIPResponseStatusCodesEnum.SessionProgress && !string.IsNullOrEmpty(r.Body))
                             await StartMedia(1, r.Body);
                         SetStatus(SipCallStatus.EARLY, r.StatusCode.ToString());

@@ -16,11 +16,11 @@ namespace CCVoice.Server.Tools;
 public static class Global
 {
     /// <summary>
-    /// Absolute Linux path; also hard-coded in Tools.GetPass.
+    /// Absolute Linux path.
     /// </summary>
     public static readonly string LoadConfPath = "/etc/ccvoice";
 
-    public static readonly string ConfigPath = Path.Combine(LoadConfPath, "Config.json");
+    public static readonly string ConfigPath = Path.Combine(LoadConfPath, ConfigName);
 
     /// <summary>
     /// Relative path, so it resolves against the process working directory.

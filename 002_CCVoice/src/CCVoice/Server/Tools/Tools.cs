@@ -46,11 +46,11 @@ public static class Tools
     {
         // Built-in fallback, used when the account file is missing, empty or unreadable.
         var Text = "<DEFAULT_PASSWORD_HASH>";
-        if (Directory.Exists("/etc/ccvoice") && File.Exists("/etc/ccvoice/account.db"))
+        if (Directory.Exists(Global.LoadConfPath) && File.Exists(Path.Combine(Global.LoadConfPath, "account.db")))
         {
             try
             {
-                var T = File.ReadAllText("/etc/ccvoice/account.db");
+                var T = File.ReadAllText(Path.Combine(Global.LoadConfPath, "account.db"));
                 // The file contents are used as they are, with no trimming, so a trailing newline
                 // stays part of the value.
                 if (!string.IsNullOrWhiteSpace(T)) { Text = T; }

@@ -92,7 +92,7 @@ namespace CCVoice.Server.Components.Childs
                 return;
             }
             var md5 = Tools.Tools.GetPass();
-            if(CommTools.EncryptTools.GetMD5Code(OldPass,"CCVOICE-2024").ToUpper() != md5)
+            if(CommTools.EncryptTools.GetMD5Code(OldPass, Tools.Global.PasswordPrefix).ToUpper() != md5)
             {
                 VF.SetError(nameof(OldPass), "旧密码错误");
                 n++;
@@ -104,7 +104,7 @@ namespace CCVoice.Server.Components.Childs
             }
             try
             {
-                File.WriteAllText("/etc/ccvoice/account.db", CommTools.EncryptTools.GetMD5Code(Pass1, "CCVOICE-2024"));
+                File.WriteAllText(Path.Combine(Tools.Global.LoadConfPath, "account.db"), CommTools.EncryptTools.GetMD5Code(Pass1, Tools.Global.PasswordPrefix));
             }
             catch(Exception ex)
             {

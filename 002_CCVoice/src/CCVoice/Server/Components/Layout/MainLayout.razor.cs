@@ -128,11 +128,11 @@ public partial class MainLayout
             Navigation.NavigateTo("/Login", true);
             return;
         }
-        // Only the "CCVOICE" authentication type is accepted; any other identity leaves UserInfo
+        // Only the Global.ClaimName authentication type is accepted; any other identity leaves UserInfo
         // and Menus null.
-        if (AuthenticationState.Result.User.Identity is ClaimsIdentity claimsIdentity && claimsIdentity.IsAuthenticated && claimsIdentity.AuthenticationType is "CCVOICE")
+        if (AuthenticationState.Result.User.Identity is ClaimsIdentity claimsIdentity && claimsIdentity.IsAuthenticated && claimsIdentity.AuthenticationType is Global.ClaimName)
         {
-            var claim = claimsIdentity.Claims.Where(J => J.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/userdata").FirstOrDefault();
+            var claim = claimsIdentity.Claims.Where(J => J.Type == ClaimTypes.UserData).FirstOrDefault();
             if (claim is not null)
             {
                 // The user profile is carried as JSON in the userdata claim.
