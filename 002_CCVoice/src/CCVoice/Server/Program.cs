@@ -19,8 +19,7 @@ public class Program
 {
     public static void Main(string[] args)
     {
-        AppDomain CurDomain = AppDomain.CurrentDomain;
-        CurDomain.UnhandledException += (s, e) =>
+        AppDomain.CurrentDomain.UnhandledException += (s, e) =>
         {
             System.Console.WriteLine($"UnhandledException:{e.ExceptionObject}");
         };

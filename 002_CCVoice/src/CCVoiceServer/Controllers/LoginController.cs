@@ -20,8 +20,7 @@ namespace CCVoiceServer.Controllers
                 // The key's stored login time is compared against the current UTC time shifted by
                 // Global.DateTimeZoneOffset seconds, so both sides must use the same offset.
                 DateTimeOffset tprimaltime = Buffered.LoginTime;
-                DateTimeOffset tInt = DateTimeOffset.UtcNow;
-                tInt = tInt.AddSeconds(Global.DateTimeZoneOffset);
+                DateTimeOffset tInt = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
                 // A key is accepted only if it was stored less than 30 seconds ago; older or
                 // unknown keys go back to the login page.
                 if (tprimaltime > tInt.AddSeconds(-30))

@@ -37,8 +37,7 @@ namespace CCVoice.Server.Engines
                 // ReadTo blocks until an EOT arrives, or until the port's read timeout, which
                 // throws into the outer catch. Trimming removes the framing bytes and NUL padding
                 // at both ends.
-                var str = sp.ReadTo("\u0004").Trim('\u0002', '\u0004', '\0');
-                RecString = str;
+                RecString = sp.ReadTo("\u0004").Trim('\u0002', '\u0004', '\0');
                 Global.Logger.Debug("Device DataReceived " + RecString);
                 // A single read can contain several STX-delimited frames. Splitting on both
                 // markers with RemoveEmptyEntries turns back-to-back frames into separate items,
@@ -93,11 +92,10 @@ namespace CCVoice.Server.Engines
                         if (!string.IsNullOrEmpty(DD.IMEI))
                             if (CallDeviceDIC.ContainsKey(DD.IMEI))
                             {
-                                var CD0 = CallDeviceDIC[DD.IMEI];
                                 // The last report time uses the same
                                 // UTC-plus-Global.DateTimeZoneOffset clock as the other timestamps
                                 // in this method.
-                                CD0.LastreportTime = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
+                                CallDeviceDIC[DD.IMEI].LastreportTime = LocalNow;
                             }
 
 
@@ -109,7 +107,7 @@ namespace CCVoice.Server.Engines
                                 if (!string.IsNullOrEmpty(DD.IMEI))
                                     if (CallDeviceDIC.ContainsKey(DD.IMEI))
                                         CallDeviceDIC[DD.IMEI].Device.Status = DD.Data.ToString()!;
-                                Global.Logger.Info(("Device DataReceived[" + DD.IMEI + "] " + DD.Data.ToString()));
+                                Global.Logger.Info("Device DataReceived[" + DD.IMEI + "] " + DD.Data.ToString());
                                 break;
                             case CommandType.DeviceInfo:
                                 // The decryption key is derived from Global.USBKey together with
@@ -296,7 +294,7 @@ namespace CCVoice.Server.Engines
                                         // side keeps its state. A full reboot followed by dropping
                                         // the device is used only if the power-on send throws.
                                         PortDIC[PortName].Device.Status = "设备握手异常，重连中";
-                                        Global.Logger.Info(("设备握手异常，重连中[" + DD.IMEI + "] " + $"Port[{PortName}]"));
+                                        Global.Logger.Info("设备握手异常，重连中[" + DD.IMEI + "] " + $"Port[{PortName}]");
                                         try
                                         {
                                             //只重启设备，保证程序端正常初始化及run状态
@@ -305,7 +303,7 @@ namespace CCVoice.Server.Engines
                                         catch (Exception ex)
                                         {
                                             PortDIC[PortName].Device.Status = "设备握手异常，重启中";
-                                            Global.Logger.Info(("设备握手异常，重启中[" + DD.IMEI + "] " + $"Port[{PortName}] " + ex.ToString()));
+                                            Global.Logger.Info("设备握手异常，重启中[" + DD.IMEI + "] " + $"Port[{PortName}] " + ex.ToString());
                                             try
                                             {
                                                 await SendData(PortDIC[PortName].SP, DD.IMEI, CommandType.Reboot);
@@ -313,7 +311,7 @@ namespace CCVoice.Server.Engines
                                             }
                                             catch (Exception ex2)
                                             {
-                                                Global.Logger.Error(("设备握手异常，重启失败[" + DD.IMEI + "] " + $"Port[{PortName}] " + ex2.ToString()));
+                                                Global.Logger.Error("设备握手异常，重启失败[" + DD.IMEI + "] " + $"Port[{PortName}] " + ex2.ToString());
                                             }
                                             if (PortDIC.TryRemove(PortName, out CallDevice? RemovedDevice))
                                                 DeleteDevice(RemovedDevice);

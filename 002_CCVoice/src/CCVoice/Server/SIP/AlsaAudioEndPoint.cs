@@ -544,7 +544,7 @@ namespace CCVoice.Server.SIP
                     ms,
                     new WaveFormat(
                     (int)sDS.RecordingSampleRate,
-                    (int)sDS.RecordingBitsPerSample,
+                    sDS.RecordingBitsPerSample,
                     RecordChannels),
                     LAMEPreset.ABR_16,
                     null);

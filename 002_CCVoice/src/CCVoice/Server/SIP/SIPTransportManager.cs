@@ -129,8 +129,7 @@ namespace CCVoice.Server.SIP
             // tags.
             if (sipRequest.Method == SIPMethodsEnum.OPTIONS)
             {
-                var rep = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.MethodNotAllowed, null);
-                return SIPTransport.SendResponseAsync(rep);
+                return SIPTransport.SendResponseAsync(SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.MethodNotAllowed, null));
             }
             // A request missing the From tag or the To tag is treated as outside a dialog.
             // Requests carrying both tags get no response from this handler.
@@ -152,17 +151,14 @@ namespace CCVoice.Server.SIP
                         // The 404 goes through a server INVITE transaction rather than a bare
                         // SendResponseAsync, so the library's INVITE transaction carries the final
                         // response.
-                        UASInviteTransaction Trans = new UASInviteTransaction(this.SIPTransport, sipRequest, null);
-                        SIPResponse SIP响应体 = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.NotFound, null);
-                        Trans.SendFinalResponse(SIP响应体);
+                        new UASInviteTransaction(SIPTransport, sipRequest, null).SendFinalResponse(SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.NotFound, null));
                     }
                 }
                 else
                 {
                     //无效请求
-                    var res = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.MethodNotAllowed, null);
                     // Any other method without both tags, such as REGISTER, is refused with 405.
-                    return SIPTransport.SendResponseAsync(res);
+                    return SIPTransport.SendResponseAsync(SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.MethodNotAllowed, null));
                 }
             }
 

@@ -86,10 +86,8 @@ public static class Global
     /// </summary>
     public static string GetRequestData(HttpRequest Request)
     {
-        var s = Request.Body;
-        StreamReader reader = new(s, System.Text.Encoding.UTF8);
-        string RequestData = reader.ReadToEndAsync().Result;
-        return RequestData;
+        StreamReader reader = new(Request.Body, System.Text.Encoding.UTF8);
+        return reader.ReadToEndAsync().Result;
     }
 
     public static void EventOnHasNewVersion(AppUpgradeInfo AUI)

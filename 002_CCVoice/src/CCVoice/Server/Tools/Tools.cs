@@ -13,11 +13,11 @@ public static class Tools
             // REMOTE_ADDR is used.
             if (!string.IsNullOrWhiteSpace(Request.GetServerVariable("HTTP_VIA")))
             {
-                UserIP = Convert.ToString(Request.GetServerVariable("HTTP_X_FORWARDED_FOR"));
+                UserIP = Request.GetServerVariable("HTTP_X_FORWARDED_FOR");
             }
             if (string.IsNullOrWhiteSpace(UserIP))
             {
-                UserIP = Convert.ToString(Request.GetServerVariable("REMOTE_ADDR"));
+                UserIP = Request.GetServerVariable("REMOTE_ADDR");
             }
             if (string.IsNullOrWhiteSpace(UserIP) && Request.Connection.RemoteIpAddress != null)
             {

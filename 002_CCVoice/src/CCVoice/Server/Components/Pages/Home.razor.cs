@@ -53,7 +53,7 @@ public class Home : ComponentBase, IDisposable
         builder.CloseElement();
 
         builder.OpenComponent<Table<CCVoiceDevice>>(15);
-        builder.AddComponentParameter(16, "Items", (IEnumerable<CCVoiceDevice>)Devices());
+        builder.AddComponentParameter(16, "Items", Devices());
         builder.AddComponentParameter(17, "AutoGenerateColumns", true);
         builder.AddComponentParameter(18, "RenderMode", TableRenderMode.Table);
         builder.AddComponentParameter(19, "IsStriped", true);

@@ -23,7 +23,7 @@ public class InBox : ComponentBase
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "m-2");
         builder.OpenComponent<Table<SMS>>(5);
-        builder.AddComponentParameter(6, "Items", (IEnumerable<SMS>)Engine.SL.ToArray().Where(J => J.SmsType == SmsCmd.接收).ToList());
+        builder.AddComponentParameter(6, "Items", Engine.SL.ToArray().Where(J => J.SmsType == SmsCmd.接收).ToList());
         builder.AddComponentParameter(7, "AutoGenerateColumns", true);
         builder.AddComponentParameter(8, "RenderMode", TableRenderMode.Table);
         builder.AddComponentParameter(9, "IsStriped", true);

@@ -130,7 +130,7 @@ public class SystemOption : ComponentBase
             // The outer handler logs the full exception, including its stack, but shows the user
             // only the message. The user text warns that some settings may need a service restart
             // to take effect.
-            Global.Logger.Info($"SaveConfig 保存设置失败:{ex.ToString()}");
+            Global.Logger.Info($"SaveConfig 保存设置失败:{ex}");
             await MessageService.Show(new MessageOption() { Content = "保存设置失败, 部分设置可能需要重启服务生效！" + ex.Message, Icon = "fa-solid fa-circle-info", Color = Color.Danger });
         }
     }
@@ -152,7 +152,7 @@ public class SystemOption : ComponentBase
         // default editors. The items below only override the template for the fields they name.
         builder.OpenComponent<EditorForm<SystemConfig>>(5);
         builder.AddAttribute(6, "Model", Global.UIM.SC);
-        builder.AddAttribute(7, "ItemsPerRow", (int?)3);
+        builder.AddAttribute(7, "ItemsPerRow", 3);
         builder.AddAttribute(8, "RowType", RowType.Inline);
         builder.AddAttribute(9, "AutoGenerateAllItem", true);
         builder.AddAttribute(10, "LabelAlign", Alignment.Left);
@@ -311,7 +311,7 @@ public class SystemOption : ComponentBase
     private void AddSelect(RenderTreeBuilder builder, List<SelectedItem> items, bool isPopover, int value, Action<int> setValue, Expression<Func<int>> valueExpression)
     {
         builder.OpenComponent<Select<int>>(0);
-        builder.AddAttribute(1, "Items", (IEnumerable<SelectedItem>)items);
+        builder.AddAttribute(1, "Items", items);
         builder.AddAttribute(2, "ShowSearch", true);
         // Sequence 3 is skipped when the flag is false. Skipping a conditional attribute keeps the
         // remaining sequence numbers stable between renders.
