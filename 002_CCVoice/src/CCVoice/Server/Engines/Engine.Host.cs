@@ -27,7 +27,7 @@ namespace CCVoice.Server.Engines
             Global.AutoPoweroff2Timer = CronTask(Global.AutoPoweroff2Timer, sc.IsAutoPoweroff2, sc.AutoPoweroffCron2, Poweroff);
         }
 
-        static TimerX CronTask(TimerX Old, bool IsOn, string Cron, Func<Task> HostCommand)
+        static TimerX CronTask(TimerX Old, bool IsOn, string Cron, Func<Task> Command)
         {
             TimerX New = null;
             // An entry without cron text is no entry.
@@ -38,7 +38,7 @@ namespace CCVoice.Server.Engines
                 {
                     Device_RebootDevice(CallDeviceDIC.Select(J => J.Value.Device).ToList());
                     await Task.Delay(1000);
-                    await HostCommand();
+                    await Command();
                 }, null, Cron);
             }
             Old?.Dispose();

@@ -42,19 +42,19 @@ namespace CCVoice.Server.Engines
                 // A single read can contain several STX-delimited frames. Splitting on both
                 // markers with RemoveEmptyEntries turns back-to-back frames into separate items,
                 // and empty pieces between markers are dropped.
-                var RecStringS = RecString.Split(['\u0002', '\u0004'], StringSplitOptions.RemoveEmptyEntries);
-                foreach (var Data in RecStringS)
+                var Frames = RecString.Split(['\u0002', '\u0004'], StringSplitOptions.RemoveEmptyEntries);
+                foreach (var Data in Frames)
                 {
                     try
                     {
 
-                        var NewData = Data.Trim('\u0002', '\u0004', '\0');
+                        var Frame = Data.Trim('\u0002', '\u0004', '\0');
                         // Only JSON objects are handled here. Fragments, noise and frames
                         // reporting DATA_ERROR are skipped without any reply.
-                        if (!NewData.StartsWith("{") || NewData.Contains("DATA_ERROR"))
+                        if (!Frame.StartsWith("{") || Frame.Contains("DATA_ERROR"))
                             continue;
 
-                        var DD = JsonConvert.DeserializeObject<DeviceData>(NewData);
+                        var DD = JsonConvert.DeserializeObject<DeviceData>(Frame);
                         if (DD is null)
                             continue;
                         if (DD.Cmd is null)
@@ -436,10 +436,10 @@ namespace CCVoice.Server.Engines
                                                 break;
                                             if (CallDeviceDIC[DD.IMEI].SC == null || CallDeviceDIC[DD.IMEI].SC!.LastCallStatus == SipCallStatus.CONFIRMED)
                                                 break;
-                                            var Sus = await CallDeviceDIC[DD.IMEI].SC?.Answer(Global.UIM.SC.CodecNegotiateMode)!;
+                                            var Answered = await CallDeviceDIC[DD.IMEI].SC?.Answer(Global.UIM.SC.CodecNegotiateMode)!;
                                             // If the SIP answer fails, the call is torn down on
                                             // both sides instead of leaving the module off-hook.
-                                            if (!Sus)
+                                            if (!Answered)
                                             {
                                                 HangupCall(DD.IMEI, CD.Phone);
                                                 Global.Logger.Info("Device " + DD.IMEI + " SIP 应答出现异常，已挂断通话！");
@@ -509,7 +509,7 @@ namespace CCVoice.Server.Engines
                                         // database, and, if enabled, the push report. A database
                                         // failure is only logged, and the other three still
                                         // happen.
-                                        var NewSMS3 = new SMS()
+                                        var ReceivedSms = new SMS()
                                         {
                                             Id = ObjectId.NewObjectId(),
                                             IMEI = DD.IMEI,
@@ -522,27 +522,27 @@ namespace CCVoice.Server.Engines
 
                                         var newInMsg = new MsgInBox
                                         {
-                                            IMEI = NewSMS3.IMEI,
-                                            ICCID = NewSMS3.ICCID,
-                                            Sender = NewSMS3.Phone,
-                                            Msg = NewSMS3.Msg,
-                                            ReceiveTime = NewSMS3.Time
+                                            IMEI = ReceivedSms.IMEI,
+                                            ICCID = ReceivedSms.ICCID,
+                                            Sender = ReceivedSms.Phone,
+                                            Msg = ReceivedSms.Msg,
+                                            ReceiveTime = ReceivedSms.Time
                                         };
                                         MsgInQueen.Enqueue(newInMsg);
 
-                                        SL.Insert(0, NewSMS3);
-                                        Global.Logger.Info("Device DataReceived " + JsonConvert.SerializeObject(NewSMS3));
+                                        SL.Insert(0, ReceivedSms);
+                                        Global.Logger.Info("Device DataReceived " + JsonConvert.SerializeObject(ReceivedSms));
                                         try
                                         {
                                             //入库短信
-                                            DbHelper.SaveData(NewSMS3);
+                                            DbHelper.SaveData(ReceivedSms);
                                         }
                                         catch (Exception ex)
                                         {
                                             Global.Logger.Error("Device DataReceived " + DD.IMEI + " 保存短信失败。" + ex.Message);
                                         }
                                         if (Global.UIM.SC.IsReportMsg)
-                                            ReportMsg(NewSMS3, true);//短信推送
+                                            ReportMsg(ReceivedSms, true);//短信推送
                                         #endregion
                                         break;
                                     case SmsCmd.状态:
@@ -553,7 +553,7 @@ namespace CCVoice.Server.Engines
                                         // received messages.
                                         if (Sms.ST == SmsStatusType.发送状态)
                                         {
-                                            var NewSMS2 = new SMS()
+                                            var SentSms = new SMS()
                                             {
                                                 Id = ObjectId.NewObjectId(),
                                                 IMEI = DD.IMEI,
@@ -566,26 +566,26 @@ namespace CCVoice.Server.Engines
 
                                             var newOutMsg = new MsgOutBox
                                             {
-                                                IMEI = NewSMS2.IMEI,
-                                                ICCID = NewSMS2.ICCID,
-                                                Receiver = NewSMS2.Phone,
-                                                Msg = NewSMS2.Msg,
-                                                SendTime = NewSMS2.Time
+                                                IMEI = SentSms.IMEI,
+                                                ICCID = SentSms.ICCID,
+                                                Receiver = SentSms.Phone,
+                                                Msg = SentSms.Msg,
+                                                SendTime = SentSms.Time
                                             };
                                             MsgOutQueen.Enqueue(newOutMsg);
 
-                                            SL.Insert(0, NewSMS2);
+                                            SL.Insert(0, SentSms);
                                             try
                                             {
                                                 //入库短信
-                                                DbHelper.SaveData(NewSMS2);
+                                                DbHelper.SaveData(SentSms);
                                             }
                                             catch (Exception ex)
                                             {
                                                 Global.Logger.Error("Device DataReceived " + DD.IMEI + " 保存短信失败。" + ex.Message);
                                             }
                                             if (Global.UIM.SC.IsReportMsg)
-                                                ReportMsg(NewSMS2, true);//短信推送
+                                                ReportMsg(SentSms, true);//短信推送
                                         }
                                         #endregion
                                         break;
@@ -703,8 +703,8 @@ namespace CCVoice.Server.Engines
                     {
                         SendRestartDevice(sp);
                         DeviceRetryCount.Remove(PortName);
-                        if (PortDIC.TryRemove(PortName, out CallDevice? DD))
-                            DeleteDevice(DD);
+                        if (PortDIC.TryRemove(PortName, out CallDevice RemovedDevice))
+                            DeleteDevice(RemovedDevice);
                         CheckDevice(true);
                     }
                     System.Threading.Thread.Sleep(1000);
@@ -723,8 +723,8 @@ namespace CCVoice.Server.Engines
                     {
                         Global.Logger.Error($"设备数据接收异常，将断开设备，请重新插拔设备后再试。" + $"Port:{sp.PortName} IMEI[{((PortDIC.ContainsKey(sp.PortName) && PortDIC[sp.PortName].Device != null) ? PortDIC[sp.PortName].Device!.IMEI : "?")}] " + ex.ToString());
                         SendRestartDevice(sp);
-                        if (PortDIC.TryRemove(PortName, out CallDevice? DD))
-                            DeleteDevice(DD);
+                        if (PortDIC.TryRemove(PortName, out CallDevice RemovedDevice))
+                            DeleteDevice(RemovedDevice);
                         CheckDevice(true);
                     }
                     catch (Exception)
