@@ -29,7 +29,7 @@ namespace CCVoice.Server.SIP
 
         WaveFormat CurWF;
 
-        TextFileLog L;
+        TextFileLog DebugLog;
         AlsaDeviceInfo aDI;
         SoundDeviceSettings sDS;
         ISoundDevice alsaSoundDevice;
@@ -41,7 +41,7 @@ namespace CCVoice.Server.SIP
 
         int MicRateLowCount = 0;
         int SpkRateLowCount = 0;
-        System.Threading.Timer T;
+        System.Threading.Timer MediaWatchdog;
         public ISoundDevice AlsaSoundDevice { get { return alsaSoundDevice; } }
         public SoundDeviceSettings SDS { get { return sDS; } }
         public AlsaDeviceInfo ADI { get { return aDI; } }
@@ -116,11 +116,11 @@ namespace CCVoice.Server.SIP
                 try
                 {
                     //创建声卡调试日志
-                    L = TextFileLog.CreateFile(DI.FilePath);
-                    L.Level = NewLife.Log.LogLevel.All;
-                    L?.Info($@"调试文件：{DI.FilePath}");
+                    DebugLog = TextFileLog.CreateFile(DI.FilePath);
+                    DebugLog.Level = NewLife.Log.LogLevel.All;
+                    DebugLog?.Info($@"调试文件：{DI.FilePath}");
                     //输出基础信息
-                    L?.Info($@"调试文件：{DI.StartInfo}");
+                    DebugLog?.Info($@"调试文件：{DI.StartInfo}");
                 }
                 catch (Exception e)
                 {
@@ -201,7 +201,7 @@ namespace CCVoice.Server.SIP
 
             // The watchdog is created stopped (due time -1) and is only armed by StartAudio or
             // StartAudioSink, 2 s after the start, then every 1.5 s.
-            T = new System.Threading.Timer((o) =>
+            MediaWatchdog = new System.Threading.Timer((o) =>
             {
 
                 // This threshold of 15.5 only controls logging; the detection logic uses 12.
@@ -210,7 +210,7 @@ namespace CCVoice.Server.SIP
                     Global.Logger.Warn($@"{uuid} {aDI.CardName} Media -> MIC:{alsaSoundDevice?.MicRate}KB/s,SPK:{alsaSoundDevice?.SpkRate}KB/s");
                 }
 
-                L?.Info($@"媒体检测中: {aDI.CardName} MIC:{alsaSoundDevice?.MicRate}KB/s,SPK:{alsaSoundDevice?.SpkRate}KB/s");
+                DebugLog?.Info($@"媒体检测中: {aDI.CardName} MIC:{alsaSoundDevice?.MicRate}KB/s,SPK:{alsaSoundDevice?.SpkRate}KB/s");
 
                 try
                 {
@@ -240,10 +240,10 @@ namespace CCVoice.Server.SIP
                     // the mic interruption is reported at most once.
                     if (MicRateLowCount >= 5)
                     {
-                        L?.Info($"设备侧媒体中断");
-                        T?.Change(-1, -1);
+                        DebugLog?.Info($"设备侧媒体中断");
+                        MediaWatchdog?.Change(-1, -1);
                         OnMediaInterrupted?.Invoke(1, "设备侧媒体中断");
-                        T?.Dispose();
+                        MediaWatchdog?.Dispose();
                     }
                     else
                     {
@@ -254,7 +254,7 @@ namespace CCVoice.Server.SIP
 
                     if (SpkRateLowCount >= 5)
                     {
-                        L?.Info($"软电话侧媒体中断");
+                        DebugLog?.Info($"软电话侧媒体中断");
                     }
 
 
@@ -263,12 +263,12 @@ namespace CCVoice.Server.SIP
                 {
                     try
                     {
-                        T?.Dispose();
+                        MediaWatchdog?.Dispose();
                     }
                     catch (Exception)
                     {
                     }
-                    L?.Info($"媒体中断检测已退出");
+                    DebugLog?.Info($"媒体中断检测已退出");
                     Global.Logger.Error($"媒体中断检测已退出 " + e.ToString());
                 }
 
@@ -365,7 +365,7 @@ namespace CCVoice.Server.SIP
         #region 音频设备管理
         public Task StartAudio()
         {
-            T?.Change(2000, 1500);
+            MediaWatchdog?.Change(2000, 1500);
             if (!_isAudioSourceStarted)
             {
                 _isAudioSourceStarted = true;
@@ -379,11 +379,11 @@ namespace CCVoice.Server.SIP
                     MicWaveProvider = new AlsaWaveProvider(CurWF, RecordChannels != 1 ? false : null);
                     MSP?.AddMixerInput(new Pcm16BitToSampleProvider(MicWaveProvider));
                     Global.Logger.Warn($"{uuid} {aDI.CardName} StartAudio 结束打开麦克风");
-                    L?.Info("麦克风开始录音");
+                    DebugLog?.Info("麦克风开始录音");
                 }
                 else
                 {
-                    L?.Info("麦克风开启失败");
+                    DebugLog?.Info("麦克风开启失败");
                 }
             }
             return Task.CompletedTask;
@@ -393,7 +393,7 @@ namespace CCVoice.Server.SIP
         public Task CloseAudio()
         {
 
-            T?.Change(-1, -1);
+            MediaWatchdog?.Change(-1, -1);
             if (!_isAudioSourceClosed)
             {
                 _isAudioSourceClosed = true;
@@ -403,8 +403,8 @@ namespace CCVoice.Server.SIP
             }
 
             // The debug log is disposed on every call, even if the endpoint was already closed.
-            // Later L?.Info calls then go to a disposed log.
-            L?.Dispose();
+            // Later DebugLog?.Info calls then go to a disposed log.
+            DebugLog?.Dispose();
             return Task.CompletedTask;
         }
 
@@ -435,7 +435,7 @@ namespace CCVoice.Server.SIP
             if (IsRecording) MicWaveProvider.AddData(buffer);
 
             if (_isAudioSourceClosed) return;
-            L?.Info($"●收到麦克风{buffer.Length}byte数据");
+            DebugLog?.Info($"●收到麦克风{buffer.Length}byte数据");
             //RTP侧音频发送
             try
             {
@@ -448,11 +448,11 @@ namespace CCVoice.Server.SIP
                 // 20 = 160 at 8 kHz. It is fixed and does not depend on buffer.Length, so the
                 // device must deliver 20 ms frames.
                 OnAudioSourceEncodedSample?.Invoke((uint)(_audioFormatManager.SelectedFormat.RtpClockRate / 1000) * AUDIO_SAMPLE_PERIOD_MILLISECONDS, encodedSample);
-                L?.Info($"★已发送{encodedSample.Length}byte被叫声音数据");
+                DebugLog?.Info($"★已发送{encodedSample.Length}byte被叫声音数据");
             }
             catch (Exception)
             {
-                L?.Info($"★麦克风声音数据发送失败");
+                DebugLog?.Info($"★麦克风声音数据发送失败");
             }
         }
         #endregion
@@ -470,17 +470,17 @@ namespace CCVoice.Server.SIP
         public void GotAudioRtp(IPEndPoint remoteEndPoint, uint ssrc, uint seqnum, uint timestamp, int payloadID, bool marker, byte[] payload)
         {
             if (_isAudioSinkClosed) return;
-            L?.Info($"◆已收到{payload.Length}byte主叫声音数据");
+            DebugLog?.Info($"◆已收到{payload.Length}byte主叫声音数据");
             if (AlsaSoundDevice != null && _audioEncoder != null)
             {
-                var rtpPayload = _audioEncoder.DecodeAudio(payload, _audioFormatManager.SelectedFormat);
+                var samples = _audioEncoder.DecodeAudio(payload, _audioFormatManager.SelectedFormat);
                 // The decoded 16-bit samples are turned back into bytes in platform byte order.
                 // The same bytes feed both the recording and the speaker, so both hear the same
                 // audio.
-                var pcm = rtpPayload.SelectMany(x => BitConverter.GetBytes(x)).ToArray();
+                var pcm = samples.SelectMany(x => BitConverter.GetBytes(x)).ToArray();
                 if (IsRecording) SpkWaveProvider.AddData(pcm);
                 AlsaSoundDevice?.AddSamples(pcm);
-                L?.Info($"◆已播放{pcm.Length}byte主叫声音数据");
+                DebugLog?.Info($"◆已播放{pcm.Length}byte主叫声音数据");
             }
         }
         #endregion
@@ -502,7 +502,7 @@ namespace CCVoice.Server.SIP
 
         public Task StartAudioSink()
         {
-            T?.Change(2000, 1500);
+            MediaWatchdog?.Change(2000, 1500);
             if (!_isAudioSinkStarted)
             {
                 _isAudioSinkStarted = true;
@@ -517,11 +517,11 @@ namespace CCVoice.Server.SIP
 
                     MSP?.AddMixerInput(new Pcm16BitToSampleProvider(SpkWaveProvider));
                     Global.Logger.Warn($"{uuid} {aDI.CardName} StartAudioSink 结束打开扬声器");
-                    L?.Info("扬声器开始播放");
+                    DebugLog?.Info("扬声器开始播放");
                 }
                 else
                 {
-                    L?.Info("扬声器打开失败");
+                    DebugLog?.Info("扬声器打开失败");
                 }
             }
             return Task.CompletedTask;
@@ -540,7 +540,7 @@ namespace CCVoice.Server.SIP
             {
                 MemoryStream ms = new MemoryStream();
 
-                LameMP3FileWriter L = new LameMP3FileWriter(
+                LameMP3FileWriter mp3Writer = new LameMP3FileWriter(
                     ms,
                     new WaveFormat(
                     (int)sDS.RecordingSampleRate,
@@ -578,7 +578,7 @@ namespace CCVoice.Server.SIP
                             int read = stw.Read(buffer, 0, buffer.Length);
                             if (read > 0)
                             {
-                                L.Write(buffer, 0, read);
+                                mp3Writer.Write(buffer, 0, read);
                                 Thread.Sleep(AUDIO_SAMPLE_PERIOD_MILLISECONDS);
                             }
                             else
@@ -594,7 +594,7 @@ namespace CCVoice.Server.SIP
                             int read = stw.Read(buffer, 0, buffer.Length);
                             if (read > 0)
                             {
-                                L.Write(buffer, 0, read);
+                                mp3Writer.Write(buffer, 0, read);
 
                             }
                             else
@@ -613,9 +613,9 @@ namespace CCVoice.Server.SIP
                 {
                     // The writer is flushed and closed before ms.ToArray so that the final MP3
                     // frames are included. TryAdd keeps the first recording stored for a uuid.
-                    L.Flush();
-                    L.Close();
-                    L.Dispose();
+                    mp3Writer.Flush();
+                    mp3Writer.Close();
+                    mp3Writer.Dispose();
                     RecordStreamDIC.TryAdd(uuid, ms.ToArray());
 
                     ms.Close();
@@ -627,14 +627,14 @@ namespace CCVoice.Server.SIP
         public Task CloseAudioSink()
         {
 
-            T?.Change(-1, -1);
+            MediaWatchdog?.Change(-1, -1);
             if (!_isAudioSinkClosed)
             {
                 _isAudioSinkClosed = true;
                 Global.Logger.Debug($"{uuid} {aDI.CardName} CloseAudioSink");
                 Close();
             }
-            L?.Dispose();
+            DebugLog?.Dispose();
 
             return Task.CompletedTask;
         }
@@ -649,9 +649,9 @@ namespace CCVoice.Server.SIP
         {
             try
             {
-                T?.Change(-1, -1);
-                T?.Dispose();
-                T = null;
+                MediaWatchdog?.Change(-1, -1);
+                MediaWatchdog?.Dispose();
+                MediaWatchdog = null;
             }
             catch (Exception)
             {

@@ -86,11 +86,11 @@ namespace CCVoice.Server.SIP
                                 // AddSIPClient adds to it on another thread.
                                 lock (item.Value)
                                 {
-                                    // OldClient is a lazy query, so each RemoveAll test walks the list
+                                    // MovedDevices is a lazy query, so each RemoveAll test walks the list
                                     // again; it drops devices whose LocalPort has since moved to
                                     // another port, and null Device entries too.
-                                    var OldClient = item.Value.Where(J => J.Device?.LocalPort != item.Key);
-                                    item.Value.RemoveAll(J => OldClient.Contains(J));
+                                    var MovedDevices = item.Value.Where(J => J.Device?.LocalPort != item.Key);
+                                    item.Value.RemoveAll(J => MovedDevices.Contains(J));
 
                                     try
                                     {
@@ -119,10 +119,10 @@ namespace CCVoice.Server.SIP
                                                 // Each account is removed and shut down before the
                                                 // transport stops, and SC is cleared so the device is
                                                 // seen as having no client.
-                                                foreach (var Sc in item.Value)
+                                                foreach (var device in item.Value)
                                                 {
-                                                    RemoveAccount(Sc.SC);
-                                                    Sc.SC = null;
+                                                    RemoveAccount(device.SC);
+                                                    device.SC = null;
                                                 }
 
 

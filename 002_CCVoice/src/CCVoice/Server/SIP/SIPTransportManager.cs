@@ -141,12 +141,12 @@ namespace CCVoice.Server.SIP
                 if (sipRequest.Method == SIPMethodsEnum.INVITE)
                 {
                     //来电
-                    bool? inco = IncomingCall?.Invoke(sipRequest);
-                    Global.Logger.Debug($"[{Port}]新请求：From[{fromSIP}] To[{toSIP}] {sipRequest.StatusLine} ----->Try?:{inco}");
+                    bool? accepted = IncomingCall?.Invoke(sipRequest);
+                    Global.Logger.Debug($"[{Port}]新请求：From[{fromSIP}] To[{toSIP}] {sipRequest.StatusLine} ----->Try?:{accepted}");
 
                     // Only an explicit false sends 404. If the handler returns true, the call is
                     // left to it. With no subscriber the result is null and nothing is sent.
-                    if (inco == false)
+                    if (accepted == false)
                     {
                         // The 404 goes through a server INVITE transaction rather than a bare
                         // SendResponseAsync, so the library's INVITE transaction carries the final
