@@ -19,11 +19,11 @@ namespace CCVoiceServer.Controllers
             {
                 // The key's stored login time is compared against the current UTC time shifted by
                 // Global.DateTimeZoneOffset seconds, so both sides must use the same offset.
-                DateTimeOffset tprimaltime = Buffered.LoginTime;
-                DateTimeOffset tInt = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
+                DateTimeOffset loginTime = Buffered.LoginTime;
+                DateTimeOffset now = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
                 // A key is accepted only if it was stored less than 30 seconds ago; older or
                 // unknown keys go back to the login page.
-                if (tprimaltime > tInt.AddSeconds(-30))
+                if (loginTime > now.AddSeconds(-30))
                 {
                     // Removing the key makes it single use, and the removed entry becomes the
                     // session's UserData.

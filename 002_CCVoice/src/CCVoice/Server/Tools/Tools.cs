@@ -4,25 +4,25 @@ namespace CCVoice.Server.Tools;
 
 public static class Tools
 {
-    public static string GetUserIP(HttpContext Request)
+    public static string GetUserIP(HttpContext Context)
     {
         try
         {
             string UserIP = string.Empty;
             // The forwarded header is only used when a Via header is present; otherwise
             // REMOTE_ADDR is used.
-            if (!string.IsNullOrWhiteSpace(Request.GetServerVariable("HTTP_VIA")))
+            if (!string.IsNullOrWhiteSpace(Context.GetServerVariable("HTTP_VIA")))
             {
-                UserIP = Request.GetServerVariable("HTTP_X_FORWARDED_FOR");
+                UserIP = Context.GetServerVariable("HTTP_X_FORWARDED_FOR");
             }
             if (string.IsNullOrWhiteSpace(UserIP))
             {
-                UserIP = Request.GetServerVariable("REMOTE_ADDR");
+                UserIP = Context.GetServerVariable("REMOTE_ADDR");
             }
-            if (string.IsNullOrWhiteSpace(UserIP) && Request.Connection.RemoteIpAddress != null)
+            if (string.IsNullOrWhiteSpace(UserIP) && Context.Connection.RemoteIpAddress != null)
             {
                 // MapToIPv4 turns IPv4-mapped IPv6 addresses into plain IPv4.
-                UserIP = Request.Connection.RemoteIpAddress.MapToIPv4().ToString();
+                UserIP = Context.Connection.RemoteIpAddress.MapToIPv4().ToString();
             }
             if (string.IsNullOrWhiteSpace(UserIP))
             {
@@ -50,10 +50,10 @@ public static class Tools
         {
             try
             {
-                var T = File.ReadAllText(Path.Combine(Global.LoadConfPath, "account.db"));
+                var Stored = File.ReadAllText(Path.Combine(Global.LoadConfPath, "account.db"));
                 // The file contents are used as they are, with no trimming, so a trailing newline
                 // stays part of the value.
-                if (!string.IsNullOrWhiteSpace(T)) { Text = T; }
+                if (!string.IsNullOrWhiteSpace(Stored)) { Text = Stored; }
             }
             catch (Exception) { }
         }

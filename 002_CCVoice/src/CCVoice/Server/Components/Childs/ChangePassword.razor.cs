@@ -17,11 +17,11 @@ namespace CCVoice.Server.Components.Childs
 
         [DisplayName("新密码")]
         [Required(ErrorMessage = "此项为必填项")]
-        public string Pass0 { get; set; } = null!;
+        public string NewPass { get; set; } = null!;
 
         [DisplayName("重复新密码")]
         [Required(ErrorMessage = "此项为必填项")]
-        public string Pass1 { get; set; } = null!;
+        public string RepeatPass { get; set; } = null!;
 
         [CascadingParameter]
         private Func<Task> OnCloseAsync { get; set; }=null!;
@@ -36,7 +36,7 @@ namespace CCVoice.Server.Components.Childs
 
         private ValidateForm VF { get; set; } = null!;
 
-        int n = 0;
+        int WrongPassCount = 0;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -57,17 +57,17 @@ namespace CCVoice.Server.Components.Childs
                 form.OpenComponent<BootstrapPassword>(11);
                 form.AddAttribute(12, "class", "mb-2");
                 form.AddComponentParameter(13, "PlaceHolder", "请输入新密码 ...");
-                form.AddComponentParameter(14, "Value", Pass0);
-                form.AddComponentParameter(15, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { Pass0 = value; }));
-                form.AddComponentParameter(16, "ValueExpression", (Expression<Func<string>>)(() => Pass0));
+                form.AddComponentParameter(14, "Value", NewPass);
+                form.AddComponentParameter(15, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { NewPass = value; }));
+                form.AddComponentParameter(16, "ValueExpression", (Expression<Func<string>>)(() => NewPass));
                 form.CloseComponent();
                 form.AddMarkupContent(17, "\r\n    ");
 
                 form.OpenComponent<BootstrapPassword>(18);
                 form.AddComponentParameter(19, "PlaceHolder", "请再次输入新密码 ...");
-                form.AddComponentParameter(20, "Value", Pass1);
-                form.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { Pass1 = value; }));
-                form.AddComponentParameter(22, "ValueExpression", (Expression<Func<string>>)(() => Pass1));
+                form.AddComponentParameter(20, "Value", RepeatPass);
+                form.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { RepeatPass = value; }));
+                form.AddComponentParameter(22, "ValueExpression", (Expression<Func<string>>)(() => RepeatPass));
                 form.CloseComponent();
                 form.AddMarkupContent(23, "\r\n    ");
 
@@ -86,17 +86,17 @@ namespace CCVoice.Server.Components.Childs
 
         async Task Save(EditContext EC)
         {
-            if(Pass0!= Pass1)
+            if(NewPass!= RepeatPass)
             {
-                VF.SetError(nameof(Pass1), "密码不一致");
+                VF.SetError(nameof(RepeatPass), "密码不一致");
                 return;
             }
             var md5 = Tools.Tools.GetPass();
             if(CommTools.EncryptTools.GetMD5Code(OldPass, Tools.Global.PasswordPrefix).ToUpper() != md5)
             {
                 VF.SetError(nameof(OldPass), "旧密码错误");
-                n++;
-                if(n>5)
+                WrongPassCount++;
+                if(WrongPassCount>5)
                 {
                     Navigation.NavigateTo("/api/Logout",true);
                 }
@@ -104,7 +104,7 @@ namespace CCVoice.Server.Components.Childs
             }
             try
             {
-                File.WriteAllText(Path.Combine(Tools.Global.LoadConfPath, "account.db"), CommTools.EncryptTools.GetMD5Code(Pass1, Tools.Global.PasswordPrefix));
+                File.WriteAllText(Path.Combine(Tools.Global.LoadConfPath, "account.db"), CommTools.EncryptTools.GetMD5Code(RepeatPass, Tools.Global.PasswordPrefix));
             }
             catch(Exception ex)
             {

@@ -66,10 +66,10 @@ namespace CCVoice.Server.Components.Childs
                         {
                             foreach (var line in dfInfo.Item2.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                var lined=line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                                if (lined.Last()=="/")
+                                var columns=line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                                if (columns.Last()=="/")
                                 {
-                                    DiskInfo = lined;
+                                    DiskInfo = columns;
                                 }
                             }
                         }

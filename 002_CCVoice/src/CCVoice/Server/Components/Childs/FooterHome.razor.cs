@@ -10,7 +10,7 @@ namespace CCVoice.Server.Components.Childs
     public class FooterHome : ComponentBase, IDisposable
     {
         TimerX _timer = null!;
-        string DeviceDT { get; set; }=null!;
+        string LastTipsJson { get; set; }=null!;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -50,10 +50,10 @@ namespace CCVoice.Server.Components.Childs
                 {
                     try
                     {
-                        var dta = JsonConvert.SerializeObject(Global.UIM.DeviceDT);
-                        if(DeviceDT != dta)
+                        var json = JsonConvert.SerializeObject(Global.UIM.DeviceDT);
+                        if(LastTipsJson != json)
                         {
-                            DeviceDT= dta;
+                            LastTipsJson= json;
                             InvokeAsync(() =>
                             {
                                 StateHasChanged();
