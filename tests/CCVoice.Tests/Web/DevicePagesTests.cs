@@ -70,7 +70,7 @@ public class DevicePagesTests : IDisposable
 
         Page.FindAll("button").First(B => B.TextContent.Contains("导出")).Click();
         var Sent = ctx.JSInterop.Invocations.Single(I => I.Identifier == "downloadFileFromStream");
-        var Sheet = ((MemoryStream)((DotNetStreamReference)Sent.Arguments[1]!).Stream).ToArray();
+        var Sheet = ((MemoryStream)((DotNetStreamReference)Sent.Arguments[1]).Stream).ToArray();
 
         CD.Device.SipAccount = null;
         CD.Device.SipPass = null;

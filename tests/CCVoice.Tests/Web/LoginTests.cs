@@ -60,7 +60,7 @@ public class LoginTests : IAsyncLifetime
 
         var Root = await HC.GetAsync("/");
         Assert.Equal(HttpStatusCode.Redirect, Root.StatusCode);
-        Assert.EndsWith("/Login", Root.Headers.Location!.ToString());
+        Assert.EndsWith("/Login", Root.Headers.Location.ToString());
 
         var Login = await HC.GetAsync("/Login");
         Assert.Equal(HttpStatusCode.OK, Login.StatusCode);
@@ -101,16 +101,16 @@ public class LoginTests : IAsyncLifetime
         Assert.StartsWith("/api/Login?Keys=", Url);
 
         var SignIn = await HC.GetAsync(Url);
-        Assert.EndsWith("/", SignIn.Headers.Location!.ToString());
+        Assert.EndsWith("/", SignIn.Headers.Location.ToString());
         Assert.Contains(SignIn.Headers.GetValues("Set-Cookie"), C => C.StartsWith("CCVoice.Server.Cookie=") && !C.StartsWith("CCVoice.Server.Cookie=;"));
 
         // The key was used up: a second load of the same link signs nobody in.
         var Again = await HC.GetAsync(Url);
-        Assert.EndsWith("/Login", Again.Headers.Location!.ToString());
+        Assert.EndsWith("/Login", Again.Headers.Location.ToString());
         Assert.False(Again.Headers.Contains("Set-Cookie"));
 
         var Logout = await HC.GetAsync("/api/Logout");
-        Assert.EndsWith("/Login", Logout.Headers.Location!.ToString());
+        Assert.EndsWith("/Login", Logout.Headers.Location.ToString());
         Assert.Contains(Logout.Headers.GetValues("Set-Cookie"), C => C.StartsWith("CCVoice.Server.Cookie=;") && C.Contains("expires=Thu, 01 Jan 1970"));
     }
 }

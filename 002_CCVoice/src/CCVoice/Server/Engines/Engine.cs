@@ -87,7 +87,7 @@ namespace CCVoice.Server.Engines
                                     IMEI = DD.IMEI,
                                 },
                             };
-                            PortDIC.AddOrUpdate(PortName, device, (J, K) => device!);
+                            PortDIC.AddOrUpdate(PortName, device, (J, K) => device);
                         }
                         if (!string.IsNullOrEmpty(DD.IMEI))
                             if (CallDeviceDIC.ContainsKey(DD.IMEI))
@@ -106,14 +106,14 @@ namespace CCVoice.Server.Engines
                             case CommandType.Info:
                                 if (!string.IsNullOrEmpty(DD.IMEI))
                                     if (CallDeviceDIC.ContainsKey(DD.IMEI))
-                                        CallDeviceDIC[DD.IMEI].Device.Status = DD.Data.ToString()!;
+                                        CallDeviceDIC[DD.IMEI].Device.Status = DD.Data.ToString();
                                 Global.Logger.Info("Device DataReceived[" + DD.IMEI + "] " + DD.Data.ToString());
                                 break;
                             case CommandType.DeviceInfo:
                                 // The decryption key is derived from Global.USBKey together with
                                 // the IMEI sent in the same frame, so a frame with the wrong IMEI
                                 // will not decrypt.
-                                var DeviceInfo = JsonConvert.DeserializeObject<DeviceInfo>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16))!;
+                                var DeviceInfo = JsonConvert.DeserializeObject<DeviceInfo>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16));
                                 // Identification only completes if the decrypted IMEI is present
                                 // and the port was registered above. Otherwise the module is asked
                                 // to power on and report again.
@@ -236,7 +236,7 @@ namespace CCVoice.Server.Engines
                                 // The status payload is decrypted with the same key scheme as
                                 // DeviceInfo. Only the SIM, VoLTE and RSSI fields are copied onto
                                 // the device.
-                                var DevSt = JsonConvert.DeserializeObject<DeviceStatus>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16))!;
+                                var DevSt = JsonConvert.DeserializeObject<DeviceStatus>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16));
                                 if (!string.IsNullOrEmpty(DD.IMEI))
                                     if (PortDIC.ContainsKey(PortName))
                                         if (PortDIC[PortName].Device != null)
@@ -263,7 +263,7 @@ namespace CCVoice.Server.Engines
                                                         _ = Task.Run(() =>
                                                         {
                                                             SendRestartDevice(sp);
-                                                            if (PortDIC.TryRemove(PortName, out CallDevice? RemovedDevice))
+                                                            if (PortDIC.TryRemove(PortName, out CallDevice RemovedDevice))
                                                                 DeleteDevice(RemovedDevice);
                                                         });
                                                     }
@@ -313,7 +313,7 @@ namespace CCVoice.Server.Engines
                                             {
                                                 Global.Logger.Error("设备握手异常，重启失败[" + DD.IMEI + "] " + $"Port[{PortName}] " + ex2.ToString());
                                             }
-                                            if (PortDIC.TryRemove(PortName, out CallDevice? RemovedDevice))
+                                            if (PortDIC.TryRemove(PortName, out CallDevice RemovedDevice))
                                                 DeleteDevice(RemovedDevice);
                                         }
                                         // A device recheck is triggered in both paths.
@@ -330,7 +330,7 @@ namespace CCVoice.Server.Engines
                                     await SendData(sp, DD.IMEI, CommandType.Call, new CallData() { CS = CallStatus.Error });
                                     return;
                                 }
-                                var CD = JsonConvert.DeserializeObject<CallData>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16))!;
+                                var CD = JsonConvert.DeserializeObject<CallData>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16));
                                 switch (CD.CS)
                                 {
                                     case CallStatus.Trying:
@@ -345,10 +345,10 @@ namespace CCVoice.Server.Engines
                                             // idle, meaning no status yet or DISCONNECTED. A busy
                                             // client or a missing extension is reported to the
                                             // module as a call Error.
-                                            if (CallDeviceDIC[DD.IMEI].SC!.LastCallStatus == default || CallDeviceDIC[DD.IMEI].SC!.LastCallStatus == SipCallStatus.DISCONNECTED)
+                                            if (CallDeviceDIC[DD.IMEI].SC.LastCallStatus == default || CallDeviceDIC[DD.IMEI].SC.LastCallStatus == SipCallStatus.DISCONNECTED)
                                             {
                                                 //A 接通
-                                                if (!await CallNumber(CD.Phone!, DD.IMEI))
+                                                if (!await CallNumber(CD.Phone, DD.IMEI))
                                                     //B 分机挂机
                                                     await SendData(PortDIC[PortName].SP, DD.IMEI, CommandType.Call, new CallData() { CS = CallStatus.Error });
                                             }
@@ -404,7 +404,7 @@ namespace CCVoice.Server.Engines
                                                 // device and to the CDR when one exists.
                                                 CallDeviceDIC[DD.IMEI].Device.MediaCodec = CallDeviceDIC[DD.IMEI].SC?.MediaCodec;
                                                 if (CallDeviceDIC[DD.IMEI].Cdr != null)
-                                                    CallDeviceDIC[DD.IMEI].Cdr!.Codec = CallDeviceDIC[DD.IMEI].Device.MediaCodec;
+                                                    CallDeviceDIC[DD.IMEI].Cdr.Codec = CallDeviceDIC[DD.IMEI].Device.MediaCodec;
                                             }
                                         }
                                         else
@@ -434,9 +434,9 @@ namespace CCVoice.Server.Engines
                                             Global.Logger.Info($"Device {DD.IMEI} Device Answered, Phone[{CD.Phone}] DT[{CallDeviceDIC.GetValueOrDefault(DD.IMEI)?.SC?.DT}] Callee[{CallDeviceDIC.GetValueOrDefault(DD.IMEI)?.Cdr?.Callee}]!");
                                             if (!CallDeviceDIC.ContainsKey(DD.IMEI))
                                                 break;
-                                            if (CallDeviceDIC[DD.IMEI].SC == null || CallDeviceDIC[DD.IMEI].SC!.LastCallStatus == SipCallStatus.CONFIRMED)
+                                            if (CallDeviceDIC[DD.IMEI].SC == null || CallDeviceDIC[DD.IMEI].SC.LastCallStatus == SipCallStatus.CONFIRMED)
                                                 break;
-                                            var Answered = await CallDeviceDIC[DD.IMEI].SC?.Answer(Global.UIM.SC.CodecNegotiateMode)!;
+                                            var Answered = await CallDeviceDIC[DD.IMEI].SC?.Answer(Global.UIM.SC.CodecNegotiateMode);
                                             // If the SIP answer fails, the call is torn down on
                                             // both sides instead of leaving the module off-hook.
                                             if (!Answered)
@@ -454,7 +454,7 @@ namespace CCVoice.Server.Engines
                                         #region 【挂机↪】：设备挂机！
                                         if (CallDeviceDIC.ContainsKey(DD.IMEI) && CallDeviceDIC[DD.IMEI].SC != null)
                                         {
-                                            Global.Logger.Info($"HangupCall {DD.IMEI} Calling. Phone[{CD.Phone}] DT[{CallDeviceDIC[DD.IMEI].SC!.DT}] Callee[{CallDeviceDIC[DD.IMEI].Cdr?.Callee}]!");
+                                            Global.Logger.Info($"HangupCall {DD.IMEI} Calling. Phone[{CD.Phone}] DT[{CallDeviceDIC[DD.IMEI].SC.DT}] Callee[{CallDeviceDIC[DD.IMEI].Cdr?.Callee}]!");
                                             HangupCall(DD.IMEI, CD.Phone);
                                         }
                                         else
@@ -497,7 +497,7 @@ namespace CCVoice.Server.Engines
                                 // from this read are skipped.
                                 if (string.IsNullOrEmpty(DD.IMEI) || !CallDeviceDIC.ContainsKey(DD.IMEI))
                                     return;
-                                var Sms = JsonConvert.DeserializeObject<SmsData>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16))!;
+                                var Sms = JsonConvert.DeserializeObject<SmsData>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16));
                                 switch (Sms.SC)
                                 {
                                     case SmsCmd.发送:
@@ -603,7 +603,7 @@ namespace CCVoice.Server.Engines
                                             // Setup payloads are decrypted with the same key
                                             // scheme. Only a Select of "DeviceConnectInfo" has any
                                             // effect.
-                                            var SetupData = JsonConvert.DeserializeObject<SetupData>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16))!;
+                                            var SetupData = JsonConvert.DeserializeObject<SetupData>(CommTools.EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI, 16));
                                             switch (SetupData.ST)
                                             {
                                                 case SetupType.Select:
@@ -611,7 +611,7 @@ namespace CCVoice.Server.Engines
                                                     {
                                                         if (SetupData.Value != null)
                                                         {
-                                                            var DCI = JsonConvert.DeserializeObject<Setup_DeviceConnectInfo>(SetupData.Value.ToString()!)!;
+                                                            var DCI = JsonConvert.DeserializeObject<Setup_DeviceConnectInfo>(SetupData.Value.ToString());
                                                             // Audio is opened only when the COM port and both
                                                             // the audio and mic device ids the module last used
                                                             // match this port's current ALSA device. Otherwise
@@ -620,12 +620,12 @@ namespace CCVoice.Server.Engines
                                                             if (DCI.LastComPort == PortName && DCI.LastAudioDevice == PortDIC[PortName].Device?.AlsaDevice?.UsbID && DCI.LastMicDevice == PortDIC[PortName].Device?.AlsaDevice?.UsbID)
                                                             {
                                                                 await SendData(sp, DD.IMEI, CommandType.DeviceControl, new ControlData() { DT = DeviceType.Audio, CT = ControlType.Open });
-                                                                PortDIC[PortName].Device!.IsEnableAudio = true;
+                                                                PortDIC[PortName].Device.IsEnableAudio = true;
                                                             }
                                                             else
                                                             {
-                                                                PortDIC[PortName].Device!.AlsaDevice = null;
-                                                                PortDIC[PortName].Device!.Status = "绑定不匹配，重新识别中";
+                                                                PortDIC[PortName].Device.AlsaDevice = null;
+                                                                PortDIC[PortName].Device.Status = "绑定不匹配，重新识别中";
                                                                 // This log reads AlsaDevice after it has been set to
                                                                 // null, so the new side of the audio mapping prints
                                                                 // as empty.
@@ -648,8 +648,8 @@ namespace CCVoice.Server.Engines
                                 // audio until it is bound again.
                                 if (string.IsNullOrEmpty(DD.IMEI) || !PortDIC.ContainsKey(PortName) || PortDIC[PortName].Device == null)
                                     break;
-                                PortDIC[PortName].Device!.IsEnableAudio = false;
-                                PortDIC[PortName].Device!.Status = "设备开机";
+                                PortDIC[PortName].Device.IsEnableAudio = false;
+                                PortDIC[PortName].Device.Status = "设备开机";
                                 Global.Logger.Info("设备开机[" + DD.IMEI + "] " + $"Port[{PortName}]");
                                 break;
                             #endregion
@@ -663,12 +663,12 @@ namespace CCVoice.Server.Engines
                         // On out-of-memory only a UI tip and a log entry are recorded. The frame
                         // is dropped.
                         Global.UIM.DeviceDT.Tips = "内存不足！！无法创建新呼叫！";
-                        string IMEI = PortDIC.ContainsKey(PortName) ? PortDIC[PortName].Device?.IMEI! : null!;
+                        string IMEI = PortDIC.ContainsKey(PortName) ? PortDIC[PortName].Device?.IMEI : null;
                         Global.Logger.Error("[" + IMEI + "] Device Error For Explain Data:内存不足！无法创建新呼叫 " + ex.ToString());
                     }
                     catch (FormatException ex)
                     {
-                        string IMEI = PortDIC.ContainsKey(PortName) ? PortDIC[PortName].Device?.IMEI! : null!;
+                        string IMEI = PortDIC.ContainsKey(PortName) ? PortDIC[PortName].Device?.IMEI : null;
                         Global.Logger.Error("[" + IMEI + "] Device Error For Explain Data " + ex.ToString());
                         // Malformed frames are logged both as text and as UTF-8 hex so control
                         // bytes can be seen.
@@ -676,7 +676,7 @@ namespace CCVoice.Server.Engines
                     }
                     catch (Exception ex)
                     {
-                        string IMEI = PortDIC.ContainsKey(PortName) ? PortDIC[PortName].Device?.IMEI! : null!;
+                        string IMEI = PortDIC.ContainsKey(PortName) ? PortDIC[PortName].Device?.IMEI : null;
                         // Any other error empties both serial buffers, which discards partial
                         // frames so the next read starts clean.
                         if (sp.IsOpen)
@@ -695,7 +695,7 @@ namespace CCVoice.Server.Engines
                 // asks for power on. Once the count is above 3, which is the fifth failure, the
                 // module is restarted, dropped and a recheck is triggered, then the count starts
                 // again from 1.
-                Global.Logger.Error($"Device Error For Receive Data From " + $"Port:{sp.PortName} IMEI[{((PortDIC.ContainsKey(sp.PortName) && PortDIC[sp.PortName].Device != null) ? PortDIC[sp.PortName].Device!.IMEI : "?")}] " + ex.ToString());
+                Global.Logger.Error($"Device Error For Receive Data From " + $"Port:{sp.PortName} IMEI[{((PortDIC.ContainsKey(sp.PortName) && PortDIC[sp.PortName].Device != null) ? PortDIC[sp.PortName].Device.IMEI : "?")}] " + ex.ToString());
                 //删除异常设备
                 try
                 {
@@ -721,7 +721,7 @@ namespace CCVoice.Server.Engines
                     // receive path.
                     try
                     {
-                        Global.Logger.Error($"设备数据接收异常，将断开设备，请重新插拔设备后再试。" + $"Port:{sp.PortName} IMEI[{((PortDIC.ContainsKey(sp.PortName) && PortDIC[sp.PortName].Device != null) ? PortDIC[sp.PortName].Device!.IMEI : "?")}] " + ex.ToString());
+                        Global.Logger.Error($"设备数据接收异常，将断开设备，请重新插拔设备后再试。" + $"Port:{sp.PortName} IMEI[{((PortDIC.ContainsKey(sp.PortName) && PortDIC[sp.PortName].Device != null) ? PortDIC[sp.PortName].Device.IMEI : "?")}] " + ex.ToString());
                         SendRestartDevice(sp);
                         if (PortDIC.TryRemove(PortName, out CallDevice RemovedDevice))
                             DeleteDevice(RemovedDevice);

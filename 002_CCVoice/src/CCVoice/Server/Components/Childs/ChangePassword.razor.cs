@@ -13,28 +13,28 @@ namespace CCVoice.Server.Components.Childs
     {
         [DisplayName("旧密码")]
         [Required(ErrorMessage = "此项为必填项")]
-        private string OldPass { get; set; }=null!;
+        private string OldPass { get; set; }
 
         [DisplayName("新密码")]
         [Required(ErrorMessage = "此项为必填项")]
-        public string NewPass { get; set; } = null!;
+        public string NewPass { get; set; }
 
         [DisplayName("重复新密码")]
         [Required(ErrorMessage = "此项为必填项")]
-        public string RepeatPass { get; set; } = null!;
+        public string RepeatPass { get; set; }
 
         [CascadingParameter]
-        private Func<Task> OnCloseAsync { get; set; }=null!;
+        private Func<Task> OnCloseAsync { get; set; }
 
         [Inject]
         [NotNull]
-        private NavigationManager? Navigation { get; set; }
+        private NavigationManager Navigation { get; set; }
 
         [Inject]
         [NotNull]
-        private MessageService? MessageService { get; set; }
+        private MessageService MessageService { get; set; }
 
-        private ValidateForm VF { get; set; } = null!;
+        private ValidateForm VF { get; set; }
 
         int WrongPassCount = 0;
 

@@ -8,9 +8,9 @@ namespace CCVoice.Server.Components.Childs
 {
     public class FooterBody : ComponentBase, IDisposable
     {
-        TimerX _timer = null!;
+        TimerX _timer;
 
-        string[]? DiskInfo { get; set; }
+        string[] DiskInfo { get; set; }
         double UsedMemory { get; set; }
         double TotalMemory { get; set; }
         double MemoryRate { get; set; }

@@ -9,8 +9,8 @@ namespace CCVoice.Server.Components.Childs
 {
     public class FooterHome : ComponentBase, IDisposable
     {
-        TimerX _timer = null!;
-        string LastTipsJson { get; set; }=null!;
+        TimerX _timer;
+        string LastTipsJson { get; set; }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {

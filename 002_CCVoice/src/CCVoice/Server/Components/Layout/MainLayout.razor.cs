@@ -14,16 +14,16 @@ namespace CCVoice.Server.Components.Layout;
 
 public sealed partial class MainLayout : LayoutComponentBase, IDisposable
 {
-    private List<MenuItem>? Menus { get; set; }
-    public LoginDataBase? UserInfo { get; set; }
+    private List<MenuItem> Menus { get; set; }
+    public LoginDataBase UserInfo { get; set; }
     [Inject]
-    private DialogService? DialogService { get; set; }
+    private DialogService DialogService { get; set; }
     [Inject]
-    private ToastService? ToastService { get; set; }
+    private ToastService ToastService { get; set; }
     [Inject]
-    private SwalService? SwalService { get; set; }
+    private SwalService SwalService { get; set; }
     [Inject]
-    private MessageService? MessageService { get; set; }
+    private MessageService MessageService { get; set; }
 
     private List<MenuItem> GetIconSideMenuItems() =>
     [
@@ -88,7 +88,7 @@ public sealed partial class MainLayout : LayoutComponentBase, IDisposable
         await Engine.Upgrade();
     }
     
-    private void NotifyNewVersion(AppUpgradeInfo? New)
+    private void NotifyNewVersion(AppUpgradeInfo New)
     {
         // The event argument is ignored and the global version info is read instead.
         if (Global.NewVersionInfo is not null)
@@ -114,10 +114,10 @@ public sealed partial class MainLayout : LayoutComponentBase, IDisposable
 
 public partial class MainLayout
 {
-    [CascadingParameter] private Task<AuthenticationState>? AuthenticationState { get; set; }
+    [CascadingParameter] private Task<AuthenticationState> AuthenticationState { get; set; }
 
     [Inject]
-    private NavigationManager Navigation { get; set; } = default!;
+    private NavigationManager Navigation { get; set; }
     protected override void OnInitialized()
     {
         base.OnInitialized();

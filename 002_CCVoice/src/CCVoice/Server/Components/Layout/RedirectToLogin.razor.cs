@@ -7,10 +7,10 @@ namespace CCVoice.Server.Components.Layout;
 public class RedirectToLogin : ComponentBase
 {
     [Inject]
-    private NavigationManager Navigation { get; set; } = null!;
+    private NavigationManager Navigation { get; set; }
 
     [Inject]
-    private IHttpContextAccessor HttpContextAccessor { get; set; } = null!;
+    private IHttpContextAccessor HttpContextAccessor { get; set; }
 
     protected override void OnAfterRender(bool firstRender)
     {

@@ -21,11 +21,11 @@ namespace CCVoice.Server.Components.Pages;
 [Route("/")]
 public class Home : ComponentBase, IDisposable
 {
-    [Inject] private DownloadService DownloadService { get; set; } = null!;
+    [Inject] private DownloadService DownloadService { get; set; }
 
-    [Inject] private MessageService MessageService { get; set; } = null!;
+    [Inject] private MessageService MessageService { get; set; }
 
-    TimerX _timer = null!;
+    TimerX _timer;
 
     List<CCVoiceDevice> Devices() => Engine.CallDeviceDIC.Values.Select(J => J.Device).ToList();
 

@@ -19,9 +19,9 @@ namespace CCVoice.Server.Components.Pages;
 [Layout(typeof(LoginLayout))]
 public class Login : ComponentBase
 {
-    [Inject] private NavigationManager Navigation { get; set; } = null!;
+    [Inject] private NavigationManager Navigation { get; set; }
 
-    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = null!;
+    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; }
 
     /// <summary>
     /// The visitor's IP: an HttpContext exists only while prerendering, so it is read then and
@@ -32,7 +32,7 @@ public class Login : ComponentBase
 
     private LoginDataBase Model { get; } = new();
 
-    private ValidateForm VF { get; set; } = null!;
+    private ValidateForm VF { get; set; }
 
     protected override void OnInitialized()
     {

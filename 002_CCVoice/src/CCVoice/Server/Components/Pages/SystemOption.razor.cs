@@ -20,7 +20,7 @@ namespace CCVoice.Server.Components.Pages;
 [Route("/SystemOption")]
 public class SystemOption : ComponentBase
 {
-    [Inject] [NotNull] private MessageService? MessageService { get; set; }
+    [Inject] [NotNull] private MessageService MessageService { get; set; }
 
     /// <summary>
     /// 来电振铃
