@@ -1,4 +1,4 @@
-// Stands in for NAudio.Lame (not on NuGet): LameMP3FileWriter and LAMEPreset, encoding 16-bit PCM with Debian's libmp3lame0 through P/Invoke.
+// Stands in for NAudio.Lame (not served by the NuGet feed here): LameMP3FileWriter and LAMEPreset, encoding 16-bit PCM with Debian's libmp3lame0 through P/Invoke.
 using System.Runtime.InteropServices;
 using NAudio.Wave;
 

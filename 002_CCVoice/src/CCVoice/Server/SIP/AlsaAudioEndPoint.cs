@@ -78,7 +78,7 @@ namespace CCVoice.Server.SIP
         protected bool _isAudioSinkClosed;
 
         /// <summary>
-        /// AlsaAudioManager为呼叫中心项目的AlsaEndPoint专用构造方法
+        /// 呼叫中心项目的AlsaAudioEndPoint专用构造方法
         /// </summary>
         /// <param name="audioEncoder">音频编码器</param>
         /// <param name="audioDevice">呼叫中心项目的音频设备实体类</param>
@@ -397,7 +397,7 @@ namespace CCVoice.Server.SIP
             if (!_isAudioSourceClosed)
             {
                 _isAudioSourceClosed = true;
-                //将声卡与WebRTC服务解耦
+                //将声卡与RTP会话解耦
                 Global.Logger.Debug($"{uuid} {aDI.CardName} CloseAudio");
                 Close();
             }

@@ -44,7 +44,7 @@ namespace CCVoice.Server.SIP
 
         #endregion
 
-        #region 4 公共方法
+        #region 公共方法
 
         public void Initialize(PortRange rtpPortRange = null)
         {
