@@ -23,8 +23,7 @@ namespace Alsa.Net
             var result = RunCommand(cmd).Result;
             if (result.Item1)
             {
-                string val = result.Item2;
-                val = val.Trim();
+                string val = result.Item2.Trim();
                 if (val.Length > 0)
                 {
                     string[] vals = val.Split(System.Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
@@ -113,8 +112,7 @@ namespace Alsa.Net
             {
                 try
                 {
-                    bool isLinux = RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
-                    if (isLinux)
+                    if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                     {
                         // The command is wrapped in double quotes for bash -c, so its own quotes
                         // are escaped.
@@ -151,8 +149,7 @@ namespace Alsa.Net
             {
                 try
                 {
-                    bool isLinux = RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
-                    if (isLinux)
+                    if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                     {
                         var cmd = Command.Replace("\"", "\\\"");
                         using (var process = new Process())
