@@ -23,6 +23,11 @@ public static class Global
     public static readonly string ConfigPath = Path.Combine(LoadConfPath, ConfigName);
 
     /// <summary>
+    /// The upper-case hex MD5 of PasswordPrefix + password.
+    /// </summary>
+    public static readonly string AccountPath = Path.Combine(LoadConfPath, "account.db");
+
+    /// <summary>
     /// Relative path, so it resolves against the process working directory.
     /// </summary>
     public static readonly string RecordPath = "Records";

@@ -46,11 +46,11 @@ public static class Tools
     {
         // Built-in fallback, used when the account file is missing, empty or unreadable.
         var Text = "<DEFAULT_PASSWORD_HASH>";
-        if (Directory.Exists(Global.LoadConfPath) && File.Exists(Path.Combine(Global.LoadConfPath, "account.db")))
+        if (Directory.Exists(Global.LoadConfPath) && File.Exists(Global.AccountPath))
         {
             try
             {
-                var Stored = File.ReadAllText(Path.Combine(Global.LoadConfPath, "account.db"));
+                var Stored = File.ReadAllText(Global.AccountPath);
                 // The file contents are used as they are, with no trimming, so a trailing newline
                 // stays part of the value.
                 if (!string.IsNullOrWhiteSpace(Stored)) { Text = Stored; }

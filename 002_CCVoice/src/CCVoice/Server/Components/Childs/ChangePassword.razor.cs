@@ -104,7 +104,7 @@ namespace CCVoice.Server.Components.Childs
             }
             try
             {
-                File.WriteAllText(Path.Combine(Tools.Global.LoadConfPath, "account.db"), CommTools.EncryptTools.GetMD5Code(RepeatPass, Tools.Global.PasswordPrefix));
+                File.WriteAllText(Tools.Global.AccountPath, CommTools.EncryptTools.GetMD5Code(RepeatPass, Tools.Global.PasswordPrefix));
             }
             catch(Exception ex)
             {
